@@ -5,10 +5,8 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Dragging;
 using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.Internal;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Quests;
-using Il2CppScheduleOne.Lighting;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.PlayerScripts;
@@ -16,28 +14,13 @@ using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.ItemFramework;
 using MelonLoader;
-using S1API.Input;
-using S1API.Internal.Abstraction;
-using S1API.Internal.Natives;
 using Il2CppScheduleOne;
-using S1API.Internal.Utils;
-using Il2CppScheduleOne.UI.Handover;
-using S1API.Internal.Transpile;
-using S1API.Internal.Harmony;
-using Il2CppScheduleOne.UI.Items;
-using Il2CppScheduleOne.UI.Stations;
-using S1API.Internal.Abstraction.Deprecated;
-using Il2CppScheduleOne.UI.MainMenu;
-using S1API.Internal.MainMenu;
 using HarmonyX = HarmonyLib.Harmony;
 using HarmonyMethod = HarmonyLib.HarmonyMethod;
 using AccessTools = HarmonyLib.AccessTools;
 using Il2CppObject = Il2CppSystem.Object;
-using Il2CppArray = Il2CppSystem.Array;
 using Il2CppList = Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>;
 
-using Il2CppFishNet.Object.Synchronizing;
-using Il2CppInterop.Runtime.Injection;
 
 using UnityEngine;
 using UnityEngine.AI;
@@ -45,15 +28,12 @@ using UnityEngine.UI;
 using Il2CppTMPro;
 using UnityEngine.SceneManagement;
 using Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.Stealth;
-using Il2CppScheduleOne.Vehicles.AI;
 
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 using Vector3 = UnityEngine.Vector3;
 using Quaternion = UnityEngine.Quaternion;
 using LayerMask = UnityEngine.LayerMask;
-using ShufflerFinish = Il2CppScheduleOne.Laundering.CashShuffler;
 
 namespace PSYCHOPATH;
 

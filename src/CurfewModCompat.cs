@@ -1,7 +1,6 @@
 using HarmonyLib;
 using Il2CppScheduleOne.Law;
 using Il2CppScheduleOne.ObjectScripts;
-using S1API.Internal.Harmony;
 using HarmonyX = HarmonyLib.Harmony;
 using System;
 using System.Reflection;

@@ -318,6 +318,34 @@ namespace PSYCHOPATH
             _hellNoAction = null; _il2cppHellNoAction = null;
         }
 
+        /// <summary>Open the "Hell NO" window on the win: Mick's offer text and its single button.</summary>
+        public static void SendWinOffer()
+        {
+            try
+            {
+                // Set first so Tick and ReconcileButtons keep the button alive even if the send fails.
+                _winOfferActive = true;
+                MSGConversation conv = ResolveConversation();
+                if (conv == null) return;
+                bool connected = !IsPhoneOpen();
+                bool wasServer = PsychoAuthority.IsServer;
+                try
+                {
+                    conv.SendMessage(new Message(WinOfferText,
+                        Message.ESenderType.Other, false, -1), connected, wasServer);
+                }
+                catch (System.Exception ex) when (wasServer)
+                {
+                    PPLog.Debug("Mick win offer network path failed, local fallback: " + ex.Message);
+                    conv.SendMessage(new Message(WinOfferText,
+                        Message.ESenderType.Other, false, -1), connected, false);
+                }
+                RegisterHellNoButton(conv);
+                try { conv.senderInterface?.UpdateSendables(); } catch { }
+            }
+            catch (System.Exception ex) { PPLog.Warn("MickMessaging.SendWinOffer: " + ex.Message); }
+        }
+
         /// <summary>Single "Hell NO" SMS button — keeps Zahir as companion, enters free-roam.</summary>
         private static void RegisterHellNoButton(MSGConversation conv)
         {

@@ -1,5 +1,4 @@
 using System;
-using S1API.Internal.Abstraction;
 using S1API.Saveables;
 
 namespace PSYCHOPATH

@@ -8,8 +8,6 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.NPCs.Responses;
 using Il2CppScheduleOne.AvatarFramework;
-using Il2CppScheduleOne.AvatarFramework.Emotion;
-using Il2CppScheduleOne.AvatarFramework.Customization;
 using Il2CppScheduleOne.Map;
 using Avatar = Il2CppScheduleOne.AvatarFramework.Avatar;
 

@@ -113,6 +113,21 @@ namespace PSYCHOPATH
             _loggedCloak = false;
         }
 
+        /// <summary>Track the resolved body at once and cloak it, without waiting for the search.</summary>
+        internal static void Apply(NPC npc)
+        {
+            if(npc == null) return;
+            try
+            {
+                _body = npc;
+                _poisStripped = false;
+                _lastPoiChildCount = -1;
+                HideFromRegistry();
+                StripOwnPois();
+            }
+            catch(Exception e) { PPLog.Debug("ZahirMapCloak.Apply: " + e.Message); }
+        }
+
         // --- internals -----------------------------------------------------
         /// <summary>Only ever takes the tracked Zahir out of the registry.</summary>
         private static void HideFromRegistry()

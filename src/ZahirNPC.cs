@@ -4,11 +4,9 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
 using MelonLoader;
-using Il2CppInterop.Runtime.Injection;
 
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
-using Il2CppScheduleOne.Combat;
 using Il2CppScheduleOne.AvatarFramework;
 using Il2CppScheduleOne.AvatarFramework.Animation;
 using Il2CppScheduleOne.PlayerScripts;

@@ -1,0 +1,26 @@
+// Stand-in for the game's voice-over emitter (Il2CppScheduleOne.VoiceOver): an NPC speaking a line type.
+using System.Runtime.CompilerServices;
+using Il2CppScheduleOne.NPCs;
+using StubHost;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.VoiceOver
+{
+    public enum EVOLineType { Greeting, Question, Surprised, Alerted, Scared, Concerned, Angry, Hurt, Laugh, Acknowledge, Thanks, Die }
+
+    public class VOEmitter : MonoBehaviour
+    {
+        public EVOLineType LastLine { get; private set; }
+
+        // The line is heard through the emitter's AudioSource; a muted source says nothing.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Play(EVOLineType lineType)
+        {
+            var src = GetComponent<AudioSource>();
+            if (src != null && src.mute) return;
+            LastLine = lineType;
+            var npc = GetComponentInParent<NPC>(true);
+            HostEvents.Emit("VO", (npc != null ? npc.ID : name) + " " + lineType);
+        }
+    }
+}

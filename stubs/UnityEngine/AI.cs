@@ -1,0 +1,128 @@
+// Stand-in for UnityEngine.AI's NavMesh: walkable areas are rectangles at y = 0 that the host sets.
+using System.Collections.Generic;
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position;
+        public Vector3 normal;
+        public float distance;
+        public int mask;
+        public bool hit;
+    }
+
+    public sealed class NavMeshPath : Il2CppSystem.Object
+    {
+        public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
+        public Vector3[] corners = new Vector3[0];
+        public void ClearCorners() { corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+        // Host: the walkable areas, axis-aligned rectangles on the plane y = 0 (x = x, y = z).
+        public static readonly List<Rect> Areas = new List<Rect>();
+
+        private static Vector3 Nearest(Rect a, Vector3 p) => new Vector3(Mathf.Clamp(p.x, a.xMin, a.xMax), 0f, Mathf.Clamp(p.z, a.yMin, a.yMax));
+        private static bool OnArea(Rect a, Vector3 p) => Vector3.Distance(Nearest(a, p), p) <= 0.5f;
+
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = default;
+            float best = float.MaxValue;
+            foreach (var a in Areas)
+            {
+                Vector3 q = Nearest(a, sourcePosition);
+                float d = Vector3.Distance(q, sourcePosition);
+                if (d <= maxDistance && d < best)
+                {
+                    best = d;
+                    hit = new NavMeshHit { position = q, normal = Vector3.up, distance = d, mask = 1, hit = true };
+                }
+            }
+            return hit.hit;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.ClearCorners();
+            int from = -1;
+            for (int i = 0; i < Areas.Count; i++) if (OnArea(Areas[i], sourcePosition)) { from = i; break; }
+            if (from < 0) return false;
+            Rect a = Areas[from];
+            Vector3 s = Nearest(a, sourcePosition);
+            foreach (var b in Areas)
+                if (OnArea(b, sourcePosition) && OnArea(b, targetPosition))
+                {
+                    path.corners = new[] { Nearest(b, sourcePosition), Nearest(b, targetPosition) };
+                    path.status = NavMeshPathStatus.PathComplete;
+                    return true;
+                }
+            path.corners = new[] { s, Nearest(a, targetPosition) };
+            path.status = NavMeshPathStatus.PathPartial;
+            return true;
+        }
+    }
+
+    public class NavMeshAgent : Behaviour
+    {
+        public float speed = 3.5f;
+        public float angularSpeed = 120f;
+        public float acceleration = 8f;
+        public float stoppingDistance;
+        public float radius = 0.5f;
+        public float height = 2f;
+        public bool autoBraking = true;
+        public bool updatePosition = true;
+        public bool updateRotation = true;
+        public bool isStopped;
+        public int areaMask = NavMesh.AllAreas;
+        public Vector3 velocity;
+        private Vector3 _destination;
+        public NavMeshPath path = new NavMeshPath();
+
+        public bool isOnNavMesh => enabled && gameObject.activeInHierarchy && NavMesh.SamplePosition(transform.position, out _, 0.5f, areaMask);
+        public bool hasPath => path.status != NavMeshPathStatus.PathInvalid && path.corners.Length > 0;
+        public bool pathPending => false;
+        public NavMeshPathStatus pathStatus => path.status;
+        public Vector3 destination { get => _destination; set => SetDestination(value); }
+        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, path.corners[path.corners.Length - 1]) : 0f;
+        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
+
+        public bool SetDestination(Vector3 target)
+        {
+            if (!isOnNavMesh) return false;
+            _destination = target;
+            return NavMesh.CalculatePath(transform.position, target, areaMask, path);
+        }
+        public bool SetPath(NavMeshPath p) { path = p; return p.status != NavMeshPathStatus.PathInvalid; }
+        public void ResetPath() => path.ClearCorners();
+        public bool CalculatePath(Vector3 target, NavMeshPath p) => NavMesh.CalculatePath(transform.position, target, areaMask, p);
+
+        public bool Warp(Vector3 newPosition)
+        {
+            bool on = NavMesh.SamplePosition(newPosition, out var h, 1f, areaMask);
+            transform.position = on ? h.position : newPosition;
+            path.ClearCorners();
+            velocity = Vector3.zero;
+            return on;
+        }
+
+        // Host: one step of travel along the path's corners.
+        public void Step(float dt)
+        {
+            if (!isActiveAndEnabled || isStopped || !hasPath) { velocity = Vector3.zero; return; }
+            Vector3 pos = transform.position, end = path.corners[path.corners.Length - 1];
+            float dist = Vector3.Distance(pos, end);
+            if (dist <= Mathf.Max(stoppingDistance, 0.01f)) { velocity = Vector3.zero; path.ClearCorners(); return; }
+            Vector3 next = Vector3.MoveTowards(pos, end, speed * dt);
+            velocity = (next - pos) / dt;
+            if (updatePosition) transform.position = next;
+            if (updateRotation && (end - pos).sqrMagnitude > 0) transform.rotation = Quaternion.LookRotation(new Vector3(end.x - pos.x, 0, end.z - pos.z));
+        }
+    }
+}
