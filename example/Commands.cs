@@ -173,7 +173,9 @@ namespace Example
                     if (a.Length > 0) return false;
                     var cop = Game.AllNpcs().OfType<PoliceOfficer>().First();
                     cop.BodySearchBehaviour.TargetPlayer = player;
+                    bool wasArrested = player.IsArrested;
                     cop.BodySearchBehaviour.ConcludeSearch(true);
+                    Console.WriteLine(player.IsArrested && !wasArrested ? "the search failed" : "the search comes back clear");
                     return true;
                 }
                 case "die": if (a.Length > 0) return false; player.Health.Die(); return true;
@@ -250,6 +252,7 @@ namespace Example
             var tm = NetworkSingleton<TimeManager>.Instance;
             var hud = Singleton<HUD>.Instance;
             Console.WriteLine("player " + Game.Fmt(p.transform.position) + (p.Health.IsAlive ? " alive" : " dead") + (p.IsArrested ? " arrested" : "")
+                + (PlayerSingleton<PlayerMovement>.Instance.CanMove ? "" : " can't-move") + (PlayerSingleton<PlayerMovement>.Instance.CanJump ? "" : " can't-jump")
                 + " pursuit=" + p.CrimeData.CurrentPursuitLevel + " cash=" + NetworkSingleton<MoneyManager>.Instance.cashBalance.ToString("0", Inv)
                 + " day=" + tm.ElapsedDays + " time=" + tm.CurrentTime.ToString("0000"));
             var slots = PlayerSingleton<PlayerInventory>.Instance.hotbarSlots;

@@ -86,8 +86,9 @@ namespace PSYCHOPATH
 
         private static void Recover(string cause)
         {
-            // Only mid-contract - before that there's no live order to interrupt.
-            if (PsychoState.Phase < PsychoPhase.AwaitTorture) return;
+            // Only mid-contract (AwaitKill and the phases after it) - before that there's no live
+            // order to interrupt.
+            if (PsychoState.Phase < PsychoPhase.AwaitKill) return;
 
             // An empty target changes only the log text and the banner wording.
             string target = PsychoState.CurrentTargetName ?? "";

@@ -117,10 +117,13 @@ namespace PSYCHOPATH
                 try { GroundGraffiti.QueueRestore(d.Circles); } catch { }
 
                 bool resetNow = d.ResetPending;
-                // Zero or negative KillCount takes this branch, and so does a null payload, since
-                // a fresh snapshot has KillCount 0. A pending reset wins even mid-campaign, so its
-                // dead and missing NPCs are revived rather than kept.
-                if (d.KillCount <= 0 || resetNow)
+                // Zero or negative KillCount with no recorded victim takes this branch, and so does
+                // a null payload. The first order's victim is recorded before KillCount counts it,
+                // so a body awaiting its circle or its hiding is restored, not revived. A pending
+                // reset wins even mid-campaign, so its dead and missing NPCs are revived rather
+                // than kept.
+                bool noKills = d.KillCount <= 0 && string.IsNullOrEmpty(d.DeadNpcs) && string.IsNullOrEmpty(d.MissingNpcs);
+                if (noKills || resetNow)
                 {
                     // No kills (or a pending reset): revive any body a prior
                     // save left dead/separated and take down the curfew notice.

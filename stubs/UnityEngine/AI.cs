@@ -28,7 +28,8 @@ namespace UnityEngine.AI
         public static readonly List<Rect> Areas = new List<Rect>();
 
         private static Vector3 Nearest(Rect a, Vector3 p) => new Vector3(Mathf.Clamp(p.x, a.xMin, a.xMax), 0f, Mathf.Clamp(p.z, a.yMin, a.yMax));
-        private static bool OnArea(Rect a, Vector3 p) => Vector3.Distance(Nearest(a, p), p) <= 0.5f;
+        // On an area: within 0.5 m of it across and within an agent's height (2 m) above or below it.
+        private static bool OnArea(Rect a, Vector3 p) { Vector3 q = Nearest(a, p); return new Vector2(q.x - p.x, q.z - p.z).magnitude <= 0.5f && Mathf.Abs(p.y) <= 2f; }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {

@@ -88,6 +88,8 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             Enable();
             if (npc != null && npc.Movement != null && target != null) npc.Movement.SetDestination(target.transform.position);
             HostEvents.Emit("COMBAT", NpcId + " -> " + (target != null ? target.gameObject.name : "nobody"));
+            // Going for someone, the NPC shouts.
+            if (npc != null) npc.PlayVO(Il2CppScheduleOne.VoiceOver.EVOLineType.Angry);
         }
 
         public override void Disable()
@@ -130,7 +132,13 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             npc.SetVisible(false, true);
             if (npc.Health == null || !npc.NPCData.Health.CanRevive) return;
             npc.Health.Revive();
-            if (npc.Health.IsDead) return;
+        }
+
+        // Revived (here or by anyone later) while in the medical centre: the NPC walks out of it.
+        public override void Deactivate()
+        {
+            base.Deactivate();
+            if (!InMedicalCentre || npc == null || npc.Health == null || npc.Health.IsDead) return;
             if (npc.Movement != null) npc.Movement.Warp(MedicalCentrePosition);
             else npc.transform.position = MedicalCentrePosition;
             InMedicalCentre = false;

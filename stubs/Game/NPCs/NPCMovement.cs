@@ -31,7 +31,12 @@ namespace Il2CppScheduleOne.NPCs
         public void Stop() { HasDestination = false; }
         public void PauseMovement() { IsPaused = true; }
         public void ResumeMovement() { IsPaused = false; }
-        public void Warp(Vector3 pos) { transform.position = pos; }
+        // The agent lands on the nearest walkable point within reach, as a NavMeshAgent warp does.
+        public void Warp(Vector3 pos)
+        {
+            if (NavMesh.SamplePosition(pos, out NavMeshHit hit, 2f, NavMesh.AllAreas)) pos = hit.position;
+            transform.position = pos;
+        }
 
         public void SetAgentEnabled(bool on)
         {
@@ -67,12 +72,14 @@ namespace Il2CppScheduleOne.NPCs
             for (int i = 0; i < rbs.Length; i++) if (rbs[i] != null) rbs[i].isKinematic = kinematic;
         }
 
-        // One frame of walking toward the destination; a conscious ragdolled NPC gets back up after a while.
+        // One frame of walking toward the destination; a pushed ragdoll slides, and a conscious one gets back up after a while.
         public void Update()
         {
             float dt = Time.deltaTime;
             if (IsRagdolled)
             {
+                // The push slides the body along the ground for its first half second.
+                if (_ragdollTime < 0.5f) transform.position += new Vector3(LastRagdollForce.x, 0f, LastRagdollForce.z) * dt;
                 _ragdollTime += dt;
                 if (npc != null && npc.IsConscious && _ragdollTime >= RagdollRecoveryTime) DeactivateRagdoll();
                 return;

@@ -145,6 +145,9 @@ namespace Il2CppScheduleOne.Quests
             {
                 DestroyPoI();
                 if (state == EQuestState.Completed) HostEvents.Emit("QUEST", "done " + Title);
+                // A quest whose entries are all done is complete.
+                if (state == EQuestState.Completed && ParentQuest != null && ParentQuest.QuestState == EQuestState.Active
+                    && ParentQuest.Entries.TrueForAll(e => e.State == EQuestState.Completed)) ParentQuest.Complete();
             }
         }
 
@@ -167,9 +170,9 @@ namespace Il2CppScheduleOne.Quests
             }
         }
 
+        // A finished entry's marker is destroyed; its compass element stays in the compass's list with a gone target.
         public void DestroyPoI()
         {
-            if (compassElement != null && Singleton<CompassManager>.Instance != null) Singleton<CompassManager>.Instance.RemoveElement(compassElement);
             compassElement = null;
             if (PoI != null) Destroy(PoI.gameObject);
             PoI = null;

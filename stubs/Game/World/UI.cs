@@ -151,13 +151,6 @@ namespace Il2CppScheduleOne.UI.Compass
             return e;
         }
 
-        public void RemoveElement(Element element)
-        {
-            if (element == null) return;
-            elements.Remove(element);
-            if (element.Rect != null) Destroy(element.Rect.gameObject);
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateElements()
         {

@@ -119,7 +119,7 @@ namespace Il2CppScheduleOne.ObjectScripts
 
 namespace Il2CppScheduleOne.Law
 {
-    // The curfew (CurfewStart to CurfewEnd): each game minute its boards are set to the warning / curfew text when the state changes.
+    // The curfew (CurfewStart to CurfewEnd): each game minute its boards are set to the idle / warning / curfew text.
     public class CurfewManager : NetworkSingleton<CurfewManager>
     {
         public VMSBoard[] VMSBoards = new VMSBoard[0];
@@ -130,7 +130,6 @@ namespace Il2CppScheduleOne.Law
         public string ActiveText = "CURFEW IN EFFECT\n9PM - 5AM";
         public string IdleText = "CURFEW\n9PM - 5AM";
         public bool IsCurfewActive { get; private set; }
-        private int _shownState = -1;
 
         protected override void Awake()
         {
@@ -154,8 +153,6 @@ namespace Il2CppScheduleOne.Law
             IsCurfewActive = start > end ? (now >= start || now < end) : (now >= start && now < end);
             int toStart = (start - now + 24 * 60) % (24 * 60);
             int state = IsCurfewActive ? 2 : (toStart <= WarningMinutes ? 1 : 0);
-            if (state == _shownState) return;
-            _shownState = state;
             string text = state == 2 ? ActiveText : state == 1 ? WarningText : IdleText;
             foreach (var b in VMSBoards) if (b != null) b.SetText(text);
         }
