@@ -74,6 +74,7 @@ namespace Tests
                 "sleep", "wait 2", "npcs mick", "boards", "phone", "save");
             float win = At(o, "BANNER Zahir is satisfied.");
             Assert.True(win > 0, o);
+            Assert.True(At(o, "QUEST completed The Contract") > 0, o);
             Assert.True(At(o, "BOARD VMSBoard1: <b>NEWS FLASH</b> / MICK LUBBIN / FOUND DEAD") > win, o);
             float revived = At(o, "REVIVED mick");
             Assert.True(revived > win, o);
