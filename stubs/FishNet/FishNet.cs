@@ -14,9 +14,6 @@ namespace Il2CppFishNet
         // Set by the host when it builds the world.
         public static NetworkManager NetworkManager { get; set; }
         public static ServerManager ServerManager => NetworkManager?.ServerManager;
-        public static bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public static bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public static bool IsHost => NetworkManager != null && NetworkManager.IsHost;
     }
 }
 
@@ -26,8 +23,6 @@ namespace Il2CppFishNet.Managing
     {
         // The host: server and client at once; a --client run: client only.
         public bool IsServer { get; set; } = true;
-        public bool IsClient { get; set; } = true;
-        public bool IsHost => IsServer && IsClient;
         public ServerManager ServerManager { get; } = new ServerManager();
     }
 }
@@ -65,9 +60,6 @@ namespace Il2CppFishNet.Object
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        public bool IsServer => InstanceFinder.IsServer;
-        public bool IsClient => InstanceFinder.IsClient;
-        public bool IsHost => InstanceFinder.IsHost;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
     }
 }

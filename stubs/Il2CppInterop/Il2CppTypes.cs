@@ -10,16 +10,13 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected readonly T[] items;
         public Il2CppArrayBase(T[] items) { this.items = items; }
         public int Length => items.Length;
-        public int Count => items.Length;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-        public T[] ToArray() => (T[])items.Clone();
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base(items) { }
         public static implicit operator Il2CppStructArray<T>(T[] arr) => arr == null ? null : new Il2CppStructArray<T>(arr);
     }
@@ -56,18 +53,11 @@ namespace Il2CppSystem
     {
         private readonly System.Guid _g;
         public Guid(System.Guid g) { _g = g; }
-        public Guid(string s) { _g = new System.Guid(s); }
         public static Guid NewGuid() => new Guid(System.Guid.NewGuid());
-        public static readonly Guid Empty = default;
         public override string ToString() => _g.ToString();
-        public string ToString(string format) => _g.ToString(format);
         public bool Equals(Guid o) => _g == o._g;
         public override bool Equals(object o) => o is Guid g && Equals(g);
         public override int GetHashCode() => _g.GetHashCode();
-        public static bool operator ==(Guid a, Guid b) => a._g == b._g;
-        public static bool operator !=(Guid a, Guid b) => a._g != b._g;
-        public static implicit operator System.Guid(Guid g) => g._g;
-        public static implicit operator Guid(System.Guid g) => new Guid(g);
     }
 }
 
@@ -76,7 +66,6 @@ namespace Il2CppSystem.Collections.Generic
     public class List<T> : System.Collections.Generic.List<T>
     {
         public List() { }
-        public List(int capacity) : base(capacity) { }
         public List(System.Collections.Generic.IEnumerable<T> items) : base(items) { }
         public T[] ToArray() => base.ToArray();
     }

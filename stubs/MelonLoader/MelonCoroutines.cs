@@ -27,11 +27,6 @@ namespace MelonLoader
             return r;
         }
 
-        public static void Stop(object coroutineToken)
-        {
-            if (coroutineToken is Routine r) _running.Remove(r);
-        }
-
         // Called by the host once a frame (after OnUpdate); a routine advances at most once per Time.frameCount.
         public static void Step()
         {

@@ -16,7 +16,6 @@ namespace S1API.Entities
 
         public virtual bool IsPhysical => false;
         public Il2CppScheduleOne.NPCs.NPC S1NPC { get; }
-        public GameObject gameObject => S1NPC != null ? S1NPC.gameObject : null;
         public NPCAppearance Appearance { get; }
 
         protected NPC()

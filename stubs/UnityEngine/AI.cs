@@ -71,38 +71,9 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        public float speed = 3.5f;
-        public float angularSpeed = 120f;
-        public float acceleration = 8f;
-        public float stoppingDistance;
-        public float radius = 0.5f;
-        public float height = 2f;
-        public bool autoBraking = true;
-        public bool updatePosition = true;
-        public bool updateRotation = true;
-        public bool isStopped;
         public int areaMask = NavMesh.AllAreas;
         public Vector3 velocity;
-        private Vector3 _destination;
         public NavMeshPath path = new NavMeshPath();
-
-        public bool isOnNavMesh => enabled && gameObject.activeInHierarchy && NavMesh.SamplePosition(transform.position, out _, 0.5f, areaMask);
-        public bool hasPath => path.status != NavMeshPathStatus.PathInvalid && path.corners.Length > 0;
-        public bool pathPending => false;
-        public NavMeshPathStatus pathStatus => path.status;
-        public Vector3 destination { get => _destination; set => SetDestination(value); }
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, path.corners[path.corners.Length - 1]) : 0f;
-        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
-
-        public bool SetDestination(Vector3 target)
-        {
-            if (!isOnNavMesh) return false;
-            _destination = target;
-            return NavMesh.CalculatePath(transform.position, target, areaMask, path);
-        }
-        public bool SetPath(NavMeshPath p) { path = p; return p.status != NavMeshPathStatus.PathInvalid; }
-        public void ResetPath() => path.ClearCorners();
-        public bool CalculatePath(Vector3 target, NavMeshPath p) => NavMesh.CalculatePath(transform.position, target, areaMask, p);
 
         public bool Warp(Vector3 newPosition)
         {
@@ -111,19 +82,6 @@ namespace UnityEngine.AI
             path.ClearCorners();
             velocity = Vector3.zero;
             return on;
-        }
-
-        // Host: one step of travel along the path's corners.
-        public void Step(float dt)
-        {
-            if (!isActiveAndEnabled || isStopped || !hasPath) { velocity = Vector3.zero; return; }
-            Vector3 pos = transform.position, end = path.corners[path.corners.Length - 1];
-            float dist = Vector3.Distance(pos, end);
-            if (dist <= Mathf.Max(stoppingDistance, 0.01f)) { velocity = Vector3.zero; path.ClearCorners(); return; }
-            Vector3 next = Vector3.MoveTowards(pos, end, speed * dt);
-            velocity = (next - pos) / dt;
-            if (updatePosition) transform.position = next;
-            if (updateRotation && (end - pos).sqrMagnitude > 0) transform.rotation = Quaternion.LookRotation(new Vector3(end.x - pos.x, 0, end.z - pos.z));
         }
     }
 }

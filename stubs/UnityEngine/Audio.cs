@@ -21,12 +21,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length && offsetSamples * channels + i < _data.Length; i++) _data[offsetSamples * channels + i] = data[i];
             return true;
         }
-        public bool GetData(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> data, int offsetSamples)
-        {
-            if (data == null) return false;
-            for (int i = 0; i < data.Length && offsetSamples * channels + i < _data.Length; i++) data[i] = _data[offsetSamples * channels + i];
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -41,9 +35,6 @@ namespace UnityEngine
         public bool loop;
         public bool playOnAwake = true;
         public float spatialBlend;
-        public float minDistance = 1f;
-        public float maxDistance = 500f;
-        public int priority = 128;
         private float _mainStart = float.NaN;
         private readonly List<float> _oneShotEnds = new List<float>();
 
@@ -59,7 +50,6 @@ namespace UnityEngine
                 return _oneShotEnds.Count > 0;
             }
         }
-        public float time => float.IsNaN(_mainStart) || clip == null ? 0f : Mathf.Min(Time.time - _mainStart, clip.length);
 
         public void Play()
         {
@@ -67,8 +57,6 @@ namespace UnityEngine
             _mainStart = Time.time;
             OnPlay?.Invoke(this, clip);
         }
-        public void Play(ulong delay) => Play();
-        public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
         public void PlayOneShot(AudioClip c, float volumeScale)
         {
             if (c == null || !isActiveAndEnabled) return;
@@ -76,8 +64,5 @@ namespace UnityEngine
             OnPlay?.Invoke(this, c);
         }
         public void Stop() { _mainStart = float.NaN; _oneShotEnds.Clear(); }
-        public void Pause() => Stop();
     }
-
-    public class AudioListener : Behaviour { }
 }

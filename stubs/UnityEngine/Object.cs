@@ -7,9 +7,9 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cylinder = 2, Cube = 3 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -24,7 +24,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value; }
         public int GetInstanceID() => _instanceId;
-        public bool IsDestroyed => destroyed;
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         private static bool IsNull(Object o) => (object)o == null || o.destroyed;
@@ -35,12 +34,10 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => _instanceId;
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
         public static void DestroyImmediate(Object obj)
         {
             if (IsNull(obj)) return;
@@ -57,16 +54,7 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            var c = (T)CloneObject(original, null, false, default, default);
-            Transform t = (c as GameObject)?.transform ?? (c as Component)?.transform;
-            if (t != null && parent != null) t.SetParent(parent, worldPositionStays);
-            return c;
-        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneObject(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)CloneObject(original, parent, true, position, rotation);
 
         private static Object CloneObject(Object original, Transform parent, bool place, Vector3 pos, Quaternion rot)
         {
@@ -144,12 +132,6 @@ namespace UnityEngine
             return false;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            var all = FindObjectsOfType<T>(includeInactive);
-            return all.Length > 0 ? all[0] : null;
-        }
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
@@ -185,7 +167,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
     }
 
     public class Component : Object
@@ -194,19 +175,12 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
         public override string name { get => _gameObject?.name; set { if (_gameObject != null) _gameObject.name = value; } }
-        public string tag { get => _gameObject?.tag; set => _gameObject.tag = value; }
 
         public T GetComponent<T>() where T : Component => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public T[] GetComponents<T>() where T : Component => _gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() where T : Component => _gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) where T : Component => _gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() where T : Component => _gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() where T : Component => _gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) where T : Component => _gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) where T : Component => _gameObject.GetComponentsInParent<T>(includeInactive);
-        public bool CompareTag(string t) => _gameObject != null && _gameObject.tag == t;
 
         internal override void DestroyInternal()
         {
@@ -233,10 +207,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => _enabled && _gameObject != null && _gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public bool useGUILayout = true;
-    }
+    public class MonoBehaviour : Behaviour { }
 
     public sealed class GameObject : Object
     {
@@ -247,7 +218,6 @@ namespace UnityEngine
         private bool _activeSelf = true;
         private Transform _transform;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
@@ -262,10 +232,8 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !destroyed && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic;
 
         public void SetActive(bool value)
         {
@@ -303,26 +271,17 @@ namespace UnityEngine
             foreach (var c in components) if (c is T t) return t;
             return null;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
         public T[] GetComponents<T>() where T : Component
         {
             var res = new List<T>();
             foreach (var c in components) if (c is T t) res.Add(t);
             return res.ToArray();
         }
-        public bool TryGetComponent<T>(out T component) where T : Component { component = GetComponent<T>(); return component != null; }
-
-        public T GetComponentInChildren<T>() where T : Component => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) where T : Component
         {
             var all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : null;
         }
-        public T[] GetComponentsInChildren<T>() where T : Component => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component
         {
             var res = new List<T>();
@@ -351,28 +310,15 @@ namespace UnityEngine
             }
             return res.ToArray();
         }
-        public bool CompareTag(string t) => tag == t;
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in All) if (!go.destroyed && go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             var mr = go.AddComponent<MeshRenderer>();
-            var mf = go.AddComponent<MeshFilter>();
-            mf.sharedMesh = new Mesh { name = type.ToString() };
             switch (type)
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); mr.localBoundsSize = Vector3.one; break;
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); mr.localBoundsSize = Vector3.one; break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); mr.localBoundsSize = new Vector3(1, 2, 1); break;
                 case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); mr.localBoundsSize = new Vector3(1, 2, 1); break;
-                case PrimitiveType.Plane: go.AddComponent<MeshCollider>(); mr.localBoundsSize = new Vector3(10, 0, 10); break;
-                case PrimitiveType.Quad: go.AddComponent<MeshCollider>(); mr.localBoundsSize = new Vector3(1, 1, 0); break;
             }
             mr.sharedMaterial = new Material(Shader.Find("Standard"));
             return go;
@@ -421,8 +367,6 @@ namespace UnityEngine
         }
     }
 
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform _parent;
@@ -457,14 +401,11 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 local = localPosition + localRotation * Vector3.Scale(localScale, p);
@@ -476,34 +417,11 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(localScale.x != 0 ? v.x / localScale.x : v.x, localScale.y != 0 ? v.y / localScale.y : v.y, localScale.z != 0 ? v.z / localScale.z : v.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Translate(Vector3 d, Space space) => position += space == Space.Self ? rotation * d : d;
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void LookAt(Vector3 target) { var d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
-        public Transform Find(string n)
-        {
-            string[] parts = n.Split('/');
-            Transform cur = this;
-            foreach (var part in parts)
-            {
-                Transform next = null;
-                foreach (var ch in cur.children) if (ch.name == part) { next = ch; break; }
-                if (next == null) return null;
-                cur = next;
-            }
-            return cur;
-        }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent.children.IndexOf(this);
-        public void SetAsLastSibling() { if (_parent != null) { _parent.children.Remove(this); _parent.children.Add(this); } }
-        public void SetAsFirstSibling() { if (_parent != null) { _parent.children.Remove(this); _parent.children.Insert(0, this); } }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's rendering objects (renderers, meshes, materials, shaders, textures, sprites, animator): they hold their data and draw nothing.
+// Stand-in for UnityEngine's rendering objects (renderers, materials, shaders, textures, sprites, animator): they hold their data and draw nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,10 +8,8 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material sharedMaterial;
         private bool _instanced;
-        public int sortingOrder;
         // The mesh's own size and centre (local space); bounds follow the transform.
         public Vector3 localBoundsSize = Vector3.one;
         public Vector3 localBoundsCenter;
@@ -29,9 +27,6 @@ namespace UnityEngine
             }
             set { sharedMaterial = value; _instanced = true; }
         }
-        public Material[] sharedMaterials { get => sharedMaterial != null ? new[] { sharedMaterial } : new Material[0]; set => sharedMaterial = value != null && value.Length > 0 ? value[0] : null; }
-        public Material[] materials { get => material != null ? new[] { material } : new Material[0]; set => material = value != null && value.Length > 0 ? value[0] : null; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
 
         public Bounds bounds
         {
@@ -49,30 +44,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh;
-        public Transform rootBone;
-        public Transform[] bones = new Transform[0];
-        private readonly Dictionary<int, float> _blend = new Dictionary<int, float>();
-        public void SetBlendShapeWeight(int index, float value) => _blend[index] = value;
-        public float GetBlendShapeWeight(int index) => _blend.TryGetValue(index, out var v) ? v : 0f;
-    }
-
-    public class LineRenderer : Renderer { }
-
-    public sealed class MeshFilter : Component
-    {
-        public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
-    }
-
-    public sealed class Mesh : Object
-    {
-        public Vector3[] vertices = new Vector3[0];
-        public int[] triangles = new int[0];
-    }
-
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> _byName = new Dictionary<string, Shader>();
@@ -83,7 +54,6 @@ namespace UnityEngine
             if (!_byName.TryGetValue(name, out var s) || s == null) _byName[name] = s = new Shader(name);
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -110,29 +80,18 @@ namespace UnityEngine
         // The main colour property: URP shaders use _BaseColor, the others _Color.
         private string MainColor => shader != null && shader.name.StartsWith("Universal Render Pipeline") ? "_BaseColor" : "_Color";
         public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords => new List<string>(_keywords).ToArray();
 
         public void SetColor(string n, Color c) => _colors[n] = c;
         public Color GetColor(string n) => _colors.TryGetValue(n, out var c) ? c : Color.white;
         public void SetFloat(string n, float v) => _floats[n] = v;
-        public float GetFloat(string n) => _floats.TryGetValue(n, out var v) ? v : 0f;
         public void SetInt(string n, int v) => _floats[n] = v;
-        public int GetInt(string n) => (int)GetFloat(n);
-        public void SetTexture(string n, Texture t) => _textures[n] = t;
-        public Texture GetTexture(string n) => _textures.TryGetValue(n, out var t) ? t : null;
-        public bool HasProperty(string n) => _colors.ContainsKey(n) || _floats.ContainsKey(n) || _textures.ContainsKey(n) || n == MainColor;
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : "";
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
@@ -140,8 +99,6 @@ namespace UnityEngine
         internal Color32[] _pixels = new Color32[0];
         public virtual int width { get => _width; set => _width = value; }
         public virtual int height { get => _height; set => _height = value; }
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode;
 
         internal void Resize(int w, int h) { _width = w; _height = h; _pixels = new Color32[Math.Max(0, w * h)]; }
     }
@@ -172,16 +129,8 @@ namespace UnityEngine
             }
         }
 
-        public bool Reinitialize(int w, int h) { Resize(w, h); return true; }
-        public Color GetPixel(int x, int y) => _pixels[y * _width + x];
-        public void SetPixel(int x, int y, Color c) => _pixels[y * _width + x] = c;
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixels32(Color32[] px) => _pixels = (Color32[])px.Clone();
-        public Color[] GetPixels() => Array.ConvertAll(_pixels, p => (Color)p);
-        public void SetPixels(Color[] px) => _pixels = Array.ConvertAll(px, c => (Color32)c);
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { isReadable = !makeNoLongerReadable; }
 
         // Copies the active RenderTexture's pixels inside source to (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY)
@@ -203,7 +152,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth) { Resize(width, height); }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) => Destroy(temp);
-        public void Release() { }
     }
 
     public static class Graphics
@@ -288,25 +236,5 @@ namespace UnityEngine
         }
     }
 
-    public class Animator : Behaviour
-    {
-        public float speed = 1f;
-        public bool applyRootMotion;
-        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
-        private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
-        private readonly HashSet<string> _triggers = new HashSet<string>();
-        public void SetFloat(string n, float v) => _floats[n] = v;
-        public float GetFloat(string n) => _floats.TryGetValue(n, out var v) ? v : 0f;
-        public void SetBool(string n, bool v) => _bools[n] = v;
-        public bool GetBool(string n) => _bools.TryGetValue(n, out var v) && v;
-        public void SetInteger(string n, int v) => _floats[n] = v;
-        public int GetInteger(string n) => (int)GetFloat(n);
-        public void SetTrigger(string n) => _triggers.Add(n);
-        public void ResetTrigger(string n) => _triggers.Remove(n);
-        public bool IsTriggerSet(string n) => _triggers.Contains(n);
-        public void Rebind() { _floats.Clear(); _bools.Clear(); _triggers.Clear(); }
-        public void Play(string stateName) => CurrentState = stateName;
-        public void CrossFade(string stateName, float t) => CurrentState = stateName;
-        public string CurrentState;
-    }
+    public class Animator : Behaviour { }
 }

@@ -10,10 +10,8 @@ namespace UnityEngine
         public static float unscaledTime;
         public static float unscaledDeltaTime;
         public static float realtimeSinceStartup;
-        public static float fixedDeltaTime = 0.02f;
         public static float timeScale = 1f;
         public static int frameCount;
-        public static double timeAsDouble => time;
 
         // Host: one frame of dt unscaled seconds.
         public static void Advance(float dt)
@@ -50,24 +48,11 @@ namespace UnityEngine
         public static float value => (Next() & 0x7FFFFF) / 8388607f;
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
-        public static Vector2 insideUnitCircle
-        {
-            get { float a = value * 2f * Mathf.PI, r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); }
-        }
-        public static Vector3 onUnitSphere
-        {
-            get { float z = Range(-1f, 1f), a = value * 2f * Mathf.PI, r = Mathf.Sqrt(1f - z * z); return new Vector3(Mathf.Cos(a) * r, Mathf.Sin(a) * r, z); }
-        }
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
     public static class Application
     {
         // Host: the game's data folder (<game>/<Game>_Data).
         public static string dataPath = System.IO.Path.Combine(Environment.CurrentDirectory, "Game_Data");
-        public static string persistentDataPath = Environment.CurrentDirectory;
-        public static bool isPlaying = true;
-        public static string version = "1.0";
     }
 }

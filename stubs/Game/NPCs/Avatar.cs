@@ -159,11 +159,7 @@ namespace Il2CppScheduleOne.AvatarFramework.Emotions
     public static class DefaultEmotions
     {
         public const string Neutral = "Neutral";
-        public const string Happy = "Happy";
-        public const string Sad = "Sad";
-        public const string Angry = "Angry";
         public const string Scared = "Scared";
-        public const string Concerned = "Concerned";
     }
 }
 

@@ -4,7 +4,6 @@ using Il2CppFishNet.Object;
 using Il2CppScheduleOne.PlayerScripts;
 using StubHost;
 using UnityEngine;
-using NPC = Il2CppScheduleOne.NPCs.NPC;
 
 namespace Il2CppScheduleOne.NPCs.Behaviour
 {
@@ -29,8 +28,6 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         public virtual void Enable() { Enabled = true; Activate(); }
         public virtual void Disable() { Enabled = false; if (Active) Deactivate(); }
         public void Enable_Networked() => Enable();
-        public void Disable_Networked() => Disable();
-        public void Enable_Server() => Enable();
         public void Disable_Server() => Disable();
         public virtual void Activate() { Active = true; }
         public virtual void Deactivate() { Active = false; }

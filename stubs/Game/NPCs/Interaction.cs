@@ -1,4 +1,4 @@
-// Stand-in for the game's InteractableObject (Il2CppScheduleOne.Interaction): a prompt the player can hover and press.
+// Stand-in for the game's InteractableObject (Il2CppScheduleOne.Interaction): a prompt the player can press.
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -6,8 +6,8 @@ namespace Il2CppScheduleOne.Interaction
 {
     public class InteractableObject : MonoBehaviour
     {
-        public enum EInteractionType { Key_Press, LeftMouse_Click }
-        public enum EInteractableState { Default, Invalid, Disabled, Label }
+        public enum EInteractionType { Key_Press }
+        public enum EInteractableState { Default = 0, Disabled = 2 }
 
         public string Message = "<Message>";
         public EInteractionType InteractionType = EInteractionType.Key_Press;
@@ -26,9 +26,6 @@ namespace Il2CppScheduleOne.Interaction
         public void SetMessage(string message) { Message = message; }
         public void SetInteractionType(EInteractionType type) { InteractionType = type; }
         public void SetInteractableState(EInteractableState state) { InteractableState = state; }
-
-        // Called by the game's interaction manager (the host) while the player looks at it / presses the key.
-        public void Hovered() { if (IsInteractable) onHovered.Invoke(); }
 
         public void StartInteract()
         {

@@ -53,14 +53,6 @@ namespace Il2CppScheduleOne.NPCs
 
         public void SetVisible_Networked(bool visible) => SetVisible(visible, true);
 
-        public void EnterBuilding(NPCEnterableBuilding building)
-        {
-            isInBuilding = true;
-            CurrentBuilding = building;
-            if (Movement != null) Movement.Stop();
-            SetVisible(false, true);
-        }
-
         public void ExitBuilding(NPCEnterableBuilding building)
         {
             if (!isInBuilding) return;

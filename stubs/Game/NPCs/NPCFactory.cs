@@ -16,13 +16,6 @@ namespace Il2CppScheduleOne.NPCs
 {
     public static class NPCFactory
     {
-        public static T Create<T>(string id, string firstName, string lastName, Vector3 pos, Quaternion rot) where T : NPC
-        {
-            T npc = Create<T>(id, firstName, lastName, pos);
-            npc.transform.rotation = rot;
-            return npc;
-        }
-
         // Builds the NPC's object tree with every part wired, places it at pos and adds it to NPCManager.NPCRegistry.
         public static T Create<T>(string id, string firstName, string lastName, Vector3 pos) where T : NPC
         {

@@ -11,7 +11,6 @@ namespace Il2CppScheduleOne.Map
 
     public class NPCEnterableBuilding : UnityEngine.MonoBehaviour
     {
-        public string BuildingName;
         public string GUID = System.Guid.NewGuid().ToString();
     }
 }

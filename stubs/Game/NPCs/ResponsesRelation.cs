@@ -1,5 +1,4 @@
 // Stand-in for the game's NPC reactions (Il2CppScheduleOne.NPCs.Responses) and relationship data (Il2CppScheduleOne.NPCs.Relation).
-using Il2CppScheduleOne.NPCs;
 using UnityEngine;
 
 namespace Il2CppScheduleOne.NPCs.Responses
@@ -11,7 +10,7 @@ namespace Il2CppScheduleOne.NPCs.Responses
 
     public class NPCResponses_Civilian : NPCResponses
     {
-        public enum EAttackResponse { None, nothing, Panic, Flee, CallPolice, Fight }
+        public enum EAttackResponse { None, nothing }
 
         public bool OverrideThreatResponses;
         public EAttackResponse ThreatResponseOverride = EAttackResponse.None;
@@ -26,7 +25,6 @@ namespace Il2CppScheduleOne.NPCs.Relation
 
         public bool Unlocked;
         public EUnlockType UnlockType;
-        public float RelationDelta = 2f;
 
         public void Unlock(EUnlockType type, bool notify = true)
         {

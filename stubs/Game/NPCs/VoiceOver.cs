@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.VoiceOver
 {
-    public enum EVOLineType { Greeting, Question, Surprised, Alerted, Scared, Concerned, Angry, Hurt, Laugh, Acknowledge, Thanks, Die }
+    public enum EVOLineType { Greeting = 0, Scared = 4, Angry = 6 }
 
     public class VOEmitter : MonoBehaviour
     {

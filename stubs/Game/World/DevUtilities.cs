@@ -8,7 +8,6 @@ namespace Il2CppScheduleOne.DevUtilities
     public abstract class Singleton<T> : MonoBehaviour where T : Singleton<T>
     {
         public static T Instance { get; set; }
-        public static bool InstanceExists => Instance != null;
 
         protected virtual void Awake() { Instance = (T)this; }
     }

@@ -130,7 +130,6 @@ namespace Il2CppScheduleOne.Storage
 {
     public class StorageEntity : MonoBehaviour
     {
-        public string StorageEntityName = "Storage";
         public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>
             { new ItemSlot(), new ItemSlot(), new ItemSlot(), new ItemSlot(), new ItemSlot() };
 

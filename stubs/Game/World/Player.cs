@@ -66,7 +66,7 @@ namespace Il2CppScheduleOne.PlayerScripts
 
     public class PlayerCrimeData : MonoBehaviour
     {
-        public enum EPursuitLevel { None = 0, Investigating = 1, Arresting = 2, NonLethal = 3, Lethal = 4 }
+        public enum EPursuitLevel { None = 0, Investigating = 1, Arresting = 2, Lethal = 4 }
 
         public EPursuitLevel CurrentPursuitLevel { get; private set; }
         public Vector3 LastKnownPosition;
@@ -79,7 +79,6 @@ namespace Il2CppScheduleOne.PlayerScripts
             HostEvents.Emit("PURSUIT", level.ToString());
         }
 
-        public void AddCrime(string crime) { Crimes.Add(crime); }
         public void ClearCrimes() { Crimes.Clear(); }
         public void RecordLastKnownPosition(bool resetTimeSinceSighted) { LastKnownPosition = transform.position; }
     }

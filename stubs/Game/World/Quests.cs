@@ -48,7 +48,7 @@ namespace Il2CppScheduleOne.Map
 
 namespace Il2CppScheduleOne.Quests
 {
-    public enum EQuestState { Inactive, Active, Completed, Failed, Expired, Cancelled }
+    public enum EQuestState { Inactive, Active, Completed, Cancelled = 5 }
 
     // A quest and its entries; Begin/Complete/Cancel report QUEST events. All quests are in Quests.
     public class Quest : MonoBehaviour
@@ -85,7 +85,6 @@ namespace Il2CppScheduleOne.Quests
 
         public void Complete() { End(EQuestState.Completed, "completed "); }
         public void Cancel() { End(EQuestState.Cancelled, "cancelled "); }
-        public void Fail() { End(EQuestState.Failed, "failed "); }
 
         private void End(EQuestState state, string what)
         {

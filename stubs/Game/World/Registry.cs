@@ -33,7 +33,7 @@ namespace Il2CppScheduleOne
     // Host: PressButton during a frame (after Time.Advance); GetButtonDown is true for that Time.frameCount only.
     public class GameInput : MonoBehaviour
     {
-        public enum ButtonCode { Jump, Interact, Crouch, Sprint, Escape }
+        public enum ButtonCode { Jump }
 
         public static bool IsTyping;
         private static readonly System.Collections.Generic.Dictionary<ButtonCode, int> _downFrame = new System.Collections.Generic.Dictionary<ButtonCode, int>();

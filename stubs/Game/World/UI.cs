@@ -7,7 +7,6 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
 using StubHost;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Il2CppScheduleOne.UI
 {
@@ -57,7 +56,6 @@ namespace Il2CppScheduleOne.UI
     public class GameplayMenu : Singleton<GameplayMenu>
     {
         public bool IsOpen { get; private set; }
-        public void Open() { IsOpen = true; }
         public void Close() { IsOpen = false; }
     }
 
