@@ -32,7 +32,6 @@ using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 using Vector3 = UnityEngine.Vector3;
 using Quaternion = UnityEngine.Quaternion;
-using LayerMask = UnityEngine.LayerMask;
 
 namespace PSYCHOPATH;
 

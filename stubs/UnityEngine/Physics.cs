@@ -33,8 +33,6 @@ namespace UnityEngine
         public Collider collider => _collider;
     }
 
-    public struct LayerMask { }
-
     public static class Physics
     {
         private static BoxCollider _ground;
