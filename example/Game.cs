@@ -40,7 +40,6 @@ namespace Example
         public static readonly Vector3 PawnShopFront = new Vector3(-67f, 0f, 55f);
         public static string Scene;
         public static string SaveFolder => Path.Combine(Program.GameDir, "Saves", "Save1");
-        public static Player Player => Player.Local;
         /// <summary>The body being dragged and where to, while `drag` runs.</summary>
         public static Vector3 DragTarget;
 
@@ -216,7 +215,7 @@ namespace Example
                 var tm = NetworkSingleton<TimeManager>.Instance;
                 tm.ElapsedDays = s.Day; tm.SetTime(s.Time);
                 NetworkSingleton<MoneyManager>.Instance.cashBalance = s.Cash;
-                if (s.Player != null) Player.transform.position = new Vector3(s.Player[0], s.Player[1], s.Player[2]);
+                if (s.Player != null) Player.Local.transform.position = new Vector3(s.Player[0], s.Player[1], s.Player[2]);
                 var inv = PlayerSingleton<PlayerInventory>.Instance;
                 for (int i = 0; i < s.Hotbar.Count && i < inv.hotbarSlots.Count; i++)
                 {
@@ -237,7 +236,7 @@ namespace Example
         {
             Directory.CreateDirectory(SaveFolder);
             var tm = NetworkSingleton<TimeManager>.Instance;
-            var p = Player.transform.position;
+            var p = Player.Local.transform.position;
             var s = new GameSave
             {
                 Day = tm.ElapsedDays, Time = tm.CurrentTime,
