@@ -86,9 +86,10 @@ namespace PSYCHOPATH
 
         private static void Recover(string cause)
         {
-            // Only mid-contract (AwaitKill and the phases after it) - before that there's no live
-            // order to interrupt.
-            if (PsychoState.Phase < PsychoPhase.AwaitKill) return;
+            // Only while an order is live (AwaitKill, AwaitRitualSpray, AwaitDrag, AwaitTorture) -
+            // in the other phases there's no order to interrupt.
+            PsychoPhase phase = PsychoState.Phase;
+            if (phase != PsychoPhase.AwaitKill && phase != PsychoPhase.AwaitRitualSpray && phase != PsychoPhase.AwaitDrag && phase != PsychoPhase.AwaitTorture) return;
 
             // An empty target changes only the log text and the banner wording.
             string target = PsychoState.CurrentTargetName ?? "";

@@ -221,6 +221,12 @@ namespace PSYCHOPATH
                     text = KillObjectiveText();
                     NPC target = ResolveTargetNpc(PsychoState.CurrentTargetName);
                     if (target != null) pos = target.transform.position;
+                    // A revealed torture order is re-armed, so the curse item is registered and
+                    // given back where the load left the player without it.
+                    if (PsychoState.CurrentKill == KillType.Torture)
+                    {
+                        try { TortureMechanic.OnOrderRevealed(); } catch { }
+                    }
                 }
                 else if (PsychoState.Phase == PsychoPhase.AwaitRitualSpray)
                 {

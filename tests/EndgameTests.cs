@@ -358,7 +358,11 @@ namespace Tests
                 Assert.False(Recovers(() => p.IsArrested = false));
                 Assert.False(Recovers(() => p.IsArrested = true, PsychoPhase.ContractAccepted));  // before the first order
                 Assert.False(Recovers(() => p.IsArrested = false));
-                Assert.True(Recovers(() => p.IsArrested = true, PsychoPhase.Cooldown));
+                Assert.False(Recovers(() => p.IsArrested = true, PsychoPhase.Cooldown));         // no live order after a kill
+                Assert.False(Recovers(() => p.IsArrested = false));
+                Assert.False(Recovers(() => p.Health.Die(), PsychoPhase.KillAcceptable));
+                Assert.False(Recovers(() => p.Health.Revive()));
+                Assert.True(Recovers(() => p.IsArrested = true, PsychoPhase.AwaitDrag));
                 Assert.False(Recovers(() => p.IsArrested = false));
                 Assert.True(Recovers(() => p.Health.Die(), PsychoPhase.AwaitTorture));
             }

@@ -62,6 +62,20 @@ namespace Tests
             Assert.Matches("anna_chesterfield \"Anna Chesterfield\" \\(-100.0, 0.0, -60.0\\) dead visible", back);
         }
 
+        // Seed 5: first order Chloe Bowers, a torture kill; saved once the order is revealed.
+        [Fact]
+        public void ReloadAndANewProcessGiveTheCurseBackOnce()
+        {
+            var h = new HostRun();
+            string back = AfterLoad(h.Run(5, Order("save", "reload", "wait 1", "status")));
+            Assert.Single(Regex.Matches(back, "psychopath_brand x1"));
+            string run = h.Run(5, "wait 1", "status", "goto chloe_bowers", "interact Curse your victim", "jump green", "jump green", "jump green", "wait 12");
+            Assert.Single(Regex.Matches(run, "psychopath_brand x1"));
+            Assert.Contains("BANNER The curse takes hold", run);
+            Assert.Contains("DEAD chloe_bowers", run);
+            Assert.Contains("BANNER KILL ACCEPTABLE", run);
+        }
+
         // Seed 2: first order Kim Webb, a circle kill.
         [Fact]
         public void NewGameBringsBackTheDefaultsAndMicksOffer()
