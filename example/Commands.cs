@@ -161,11 +161,6 @@ namespace Example
                 {
                     if (a.Length != 1 || !Enum.TryParse(a[0], true, out PlayerCrimeData.EPursuitLevel level) || a[0].All(char.IsDigit)) return false;
                     player.CrimeData.SetPursuitLevel(level);
-                    foreach (var cop in Game.AllNpcs().OfType<PoliceOfficer>())
-                    {
-                        cop.PursuitBehaviour.TargetPlayer = player;
-                        if (level >= PlayerCrimeData.EPursuitLevel.Arresting) cop.PursuitBehaviour.Enable(); else cop.PursuitBehaviour.Disable();
-                    }
                     return true;
                 }
                 case "search":
@@ -207,7 +202,7 @@ namespace Example
                 case "contacts":
                     if (a.Length > 0) return false;
                     Console.WriteLine("contacts app: " + (S1API.Internal.Patches.ContactsAppPatches.HasCustomNpcTypes()
-                        ? "lists custom NPC types (" + string.Join(", ", S1API.Entities.NPC.All.Select(n => n.GetType().Name)) + ")"
+                        ? "lists custom NPC types (" + string.Join(", ", S1API.Internal.Patches.ContactsAppPatches.CustomNpcTypes().Select(t => t.Name)) + ")"
                         : "vanilla contacts only"));
                     return true;
                 case "coop":
@@ -225,6 +220,7 @@ namespace Example
                     if (a.Length > 0) return false;
                     Game.LoadScene("Menu");
                     Game.DestroyWorld();
+                    _shownConversation = null;
                     S1API.Saveables.Saveable.Unload();
                     Game.BuildWorld();
                     Game.LoadSave(cmd == "newgame");

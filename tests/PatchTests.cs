@@ -67,7 +67,7 @@ namespace Tests
         [Fact]
         public void TheContactsAppListsCustomNpcTypesOnTheHostOnly()
         {
-            Assert.Contains("contacts app: lists custom NPC types (ZahirNPC)", new HostRun().Run(Seed, "wait 2", "contacts"));
+            Assert.Contains("contacts app: lists custom NPC types (ZahirNPC)", new HostRun().Run(Seed, "contacts"));
             Assert.Contains("contacts app: vanilla contacts only", new HostRun().RunArgs(new[] { "--seed", "1", "--client" }, "wait 2", "contacts"));
         }
 

@@ -77,6 +77,14 @@ namespace Il2CppScheduleOne.PlayerScripts
             if (CurrentPursuitLevel == level) return;
             CurrentPursuitLevel = level;
             HostEvents.Emit("PURSUIT", level.ToString());
+            // The police officers pursue this player from Arresting on; below it their pursuit of it ends.
+            Player player = GetComponent<Player>();
+            foreach (var cop in Object.FindObjectsOfType<Il2CppScheduleOne.Police.PoliceOfficer>())
+            {
+                if (cop.PursuitBehaviour == null) continue;
+                if (level >= EPursuitLevel.Arresting) { cop.PursuitBehaviour.TargetPlayer = player; cop.PursuitBehaviour.Enable(); }
+                else if (cop.PursuitBehaviour.TargetPlayer == player) cop.PursuitBehaviour.Disable();
+            }
         }
 
         public void ClearCrimes() { Crimes.Clear(); }

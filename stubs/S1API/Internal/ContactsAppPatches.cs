@@ -1,4 +1,7 @@
 // Stand-in for S1API's contacts-app patch: whether the phone's contacts app must list custom NPC types.
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace S1API.Internal.Patches
@@ -9,7 +12,14 @@ namespace S1API.Internal.Patches
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool HasCustomNpcTypes()
         {
-            return S1API.Entities.NPC.All.Count > 0;
+            return CustomNpcTypes().Count > 0;
+        }
+
+        // The custom NPC types: non-abstract subclasses of S1API's NPC that the loaded assemblies define.
+        public static List<Type> CustomNpcTypes()
+        {
+            return AppDomain.CurrentDomain.GetAssemblies().SelectMany(asm => asm.GetTypes())
+                .Where(t => !t.IsAbstract && t.IsSubclassOf(typeof(S1API.Entities.NPC))).ToList();
         }
     }
 }
