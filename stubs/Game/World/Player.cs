@@ -81,7 +81,6 @@ namespace Il2CppScheduleOne.PlayerScripts
             Player player = GetComponent<Player>();
             foreach (var cop in Object.FindObjectsOfType<Il2CppScheduleOne.Police.PoliceOfficer>())
             {
-                if (cop.PursuitBehaviour == null) continue;
                 if (level >= EPursuitLevel.Arresting) { cop.PursuitBehaviour.TargetPlayer = player; cop.PursuitBehaviour.Enable(); }
                 else if (cop.PursuitBehaviour.TargetPlayer == player) cop.PursuitBehaviour.Disable();
             }
