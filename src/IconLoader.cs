@@ -56,6 +56,7 @@ namespace PSYCHOPATH
                 if (!ImageConversion.LoadImage(tex, bytes))
                 {
                     PPLog.Warn("IconLoader: LoadImage failed for " + fileName);
+                    UnityEngine.Object.Destroy(tex);
                     return null;
                 }
                 // DontUnloadUnusedAsset keeps the texture and sprite through unused-asset unloads,
@@ -84,7 +85,7 @@ namespace PSYCHOPATH
                 if (string.IsNullOrEmpty(fullPath) || !File.Exists(fullPath)) return null;
                 byte[] bytes = File.ReadAllBytes(fullPath);
                 var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (!ImageConversion.LoadImage(tex, bytes)) return null;
+                if (!ImageConversion.LoadImage(tex, bytes)) { UnityEngine.Object.Destroy(tex); return null; }
                 tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 var sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
                 sprite.hideFlags = HideFlags.DontUnloadUnusedAsset;

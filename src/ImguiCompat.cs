@@ -19,7 +19,10 @@ namespace PSYCHOPATH
         /// <summary>Aspect-aware blit. ScaleToFit fits inside `position` (centered); anything else fills + crops (centered).</summary>
         internal static void DrawTexture(Rect position, Texture2D image, ScaleMode scaleMode)
         {
-            Blit(Fit(position, image, scaleMode), image);
+            // The group clips the fill mode's overflow to position; inside it the rect is relative.
+            GUI.BeginGroup(position);
+            Blit(Fit(new Rect(0f, 0f, position.width, position.height), image, scaleMode), image);
+            GUI.EndGroup();
         }
 
         private static Rect Fit(Rect position, Texture2D image, ScaleMode scaleMode)

@@ -58,6 +58,7 @@ namespace PSYCHOPATH
             _unfindableTimer = 0f;
             _sinceNag = 0f;
             _bag = null;
+            _shuffle = null;
             _lastKill = null;
             _lastKillRealTime = Time.time;
             try { KillQuest.Clear(); } catch { }

@@ -483,12 +483,12 @@ namespace PSYCHOPATH
                 if (conv == null) return;
 
                 bool hasIntro = ConversationContains(conv, "faded Egyptian markings");
-                // The Hell NO window outranks the bottle pair. The pair also needs a phase below 3
-                // and the intro text in history.
+                // The Hell NO window outranks the bottle pair. The pair also needs a phase below 3,
+                // the intro text in history and no chosen bottle still waiting to be opened.
                 bool wantWinOffer = _winOfferActive;
                 bool wantBottle   = !_winOfferActive &&
                                     (int)PsychoState.Phase < 3 &&
-                                    hasIntro;
+                                    hasIntro && !IntroBottle.Active;
 
                 if (wantWinOffer)
                 {
@@ -517,7 +517,7 @@ namespace PSYCHOPATH
                     return;
                 }
 
-                // no bottle pair wanted (Zahir already out) — keep the thread clean
+                // no bottle pair wanted (Zahir already out, or the chosen bottle waits) — keep the thread clean
                 if (CountSendable(conv, WineLabel) > 0 || CountSendable(conv, WhiskeyLabel) > 0
                     || CountSendable(conv, LegacyWhiskeyLabel) > 0 || CountSendable(conv, HellNoLabel) > 0)
                 {

@@ -33,7 +33,7 @@ namespace PSYCHOPATH
             KillCount = 0; IntroStage = 0; KillAcceptableSeq = 0; MickIntroSent = false;
             ResetPending = false; WinDay = -1; OrderPendingTalk = false;
             CurseSpoken = false; LastKillDay = -1; NagStage = 0;
-            PlayedOnce = ""; OrderShuffle = ""; KillBag = ""; HardcoreMode = false;
+            PlayedOnce = ""; OrderShuffle = ""; KillBag = ""; HardcoreMode = false; ZahirIsYours = false;
         }
 
         /// <summary>

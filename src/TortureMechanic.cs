@@ -24,6 +24,7 @@ namespace PSYCHOPATH
         private static Il2CppScheduleOne.Interaction.InteractableObject _intObj;
         private static DialogueController _intDc;
         private static bool _intWired;
+        private static UnityEngine.Events.UnityEvent _intStart, _intHover;
         private static Action _onCurse;
         private static UnityEngine.Events.UnityAction _onCurseUnity;
         private static bool _miniActive; private static int _miniDir = 1;
@@ -54,6 +55,8 @@ namespace PSYCHOPATH
             // The victim is released only if frozen, so a reset during the countdown ends the
             // death without killing.
             if (_frozen && _victim != null) { try { ReleaseVictim(_victim); } catch { } }
+            // The invincibility that Tick kept on the victim is lifted.
+            if (_victim != null) { try { NPCHealth h = _victim.Health; if (h != null) h.npc.NPCData.Health.Invincible = false; } catch { } }
             _victim = null; _miniActive = false; _frozen = false; _miniHits = 0; _brandPending = false; _brandBannerTimer = 0f; _dying = false; _skinBlackened = false;
         }
 
@@ -139,10 +142,11 @@ namespace PSYCHOPATH
                 if (best == null) { try { var arr = npc.gameObject.GetComponentsInChildren<Il2CppScheduleOne.Interaction.InteractableObject>(true); if (arr != null && arr.Length > 0) best = arr[0]; } catch { } }
                 if (best == null) return;
 
-                // Existing listeners are cleared so the stock interaction does not run alongside
-                // the curse trigger.
-                try { best.onInteractStart.RemoveAllListeners(); } catch { }
-                try { best.onHovered.RemoveAllListeners(); } catch { }
+                // Existing listeners are set aside so the stock interaction does not run alongside
+                // the curse trigger; UnwireInteraction puts them back.
+                _intStart = best.onInteractStart; _intHover = best.onHovered;
+                try { best.onInteractStart = new UnityEngine.Events.UnityEvent(); } catch { }
+                try { best.onHovered = new UnityEngine.Events.UnityEvent(); } catch { }
 
                 // The dialogue controller stays disabled while wired; UnwireInteraction re-enables
                 // it.
@@ -171,11 +175,12 @@ namespace PSYCHOPATH
             {
                 var o = _intObj;
                 if (o != null) { try { if (_onCurseUnity != null) o.onInteractStart.RemoveListener(_onCurseUnity); } catch { } try { o.SetMessage(""); } catch { } }
+                if (o != null && _intStart != null) { try { o.onInteractStart = _intStart; o.onHovered = _intHover; } catch { } }
                 var dc = _intDc;
                 if (dc != null) { try { dc.enabled = true; } catch { } }
             }
             catch { }
-            _intObj = null; _intDc = null; _intWired = false; _onCurse = null; _onCurseUnity = null;
+            _intObj = null; _intDc = null; _intWired = false; _onCurse = null; _onCurseUnity = null; _intStart = null; _intHover = null;
         }
 
         private static void OnCurseTrigger()

@@ -871,6 +871,8 @@ namespace PSYCHOPATH
                 // Follow setup reruns on the next tick, including ReleaseNow and the prompt wiring
                 // that EnsureInteractable refuses while the cameo is active.
                 _followStarted = false; // re-run ReleaseNow() and wire the prompt
+                // The cameo stripped the talk prompt, so it is wired and pushed again.
+                _intObjWired = false; _promptOn = null;
                 PPLog.Debug("Zahir intro cameo finished -> now following" + (_cameoTimer >= CameoMaxSeconds ? " (WAV timeout)" : "") + ".");
             }
         }
@@ -1792,6 +1794,7 @@ namespace PSYCHOPATH
                 // Lands 1.5 m behind the player at hover height. The glide velocity is cleared so
                 // the follow logic starts from rest.
                 Vector3 dest = pos - player.transform.forward * 1.5f;
+                _haveGroundY = false;
                 try { dest.y = GroundY(dest) + FloatHeight; } catch { }
                 WarpTo(npc, dest);
                 _followVel = Vector3.zero;

@@ -43,9 +43,11 @@ namespace Tests
         {
             var host = new HostRun();
             // Zahir, whose foggy effect the smoke is cloned from, is made 3 s after "Main": `wait 2` past the 2 s load screen.
-            string o = host.Run(Seed, "wait 2", "tap The whiskey (hard path)", "phone", "look", "wait 2", "save");
+            string o = host.Run(Seed, "wait 2", "tap The whiskey (hard path)", "phone", "look", "wait 2", "phone", "save");
             Assert.True(At(o, "BANNER", "The dusty whiskey bottle rests at your feet — the hard path. Open it.") > 0, o);
             Assert.Contains("  buttons: (none)", After(o, "conversation Mick Lubbin"));
+            // The choice is not offered again while the bottle waits to be opened.
+            Assert.Equal("  buttons: (none)", HostRun.Lines(o).Last(l => l.StartsWith("  buttons:")));
             Assert.Contains("\"Open the bottle\" 1.0 m enabled", o);
             Assert.True(At(o, "SPAWN", "PSYCHOPATH_IntroBottle at (0.0, 0.2, 1.0)") > 0, o);
             Assert.True(At(o, "SPAWN", "PSYCHOPATH_BottleSmoke at (0.0, 0.4, 1.0)") > 0, o);

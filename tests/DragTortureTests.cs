@@ -96,6 +96,18 @@ namespace Tests
             Assert.Contains("CHLOE BOWERS / FOUND DEAD", run);
         }
 
+        // Seed 5: first order Chloe Bowers, a torture kill; the bottle is reopened before the curse, then she is met
+        // 3 m away, where only her talk prompt is in reach.
+        [Fact]
+        public void AReopenedBottleLeavesTheCurseTargetTalkingAndMortal()
+        {
+            string run = new HostRun().Run(5, Order(Wine, "cfg ReopenBottle true", "wait 3", "place chloe_bowers 0 30", "goto 0 33",
+                "interact", "attack chloe_bowers", "wait 1"));
+            Assert.Contains("BANNER The bottle turns up at Mick Lubbin's again. Check your messages.", run);
+            Assert.Contains("VO chloe_bowers Greeting", run);
+            Assert.Contains("DEAD chloe_bowers", run);
+        }
+
         // Seed 5: first order Chloe Bowers, a torture kill; the player lets the time run out.
         [Fact]
         public void CurseOutOfTimeBreaksAndTheVictimFlees()

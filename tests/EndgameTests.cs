@@ -85,7 +85,7 @@ namespace Tests
             Assert.Equal("  buttons: [The wine (easy path)] [The whiskey (hard path)]", HostRun.Lines(o).Last(l => l.StartsWith("  buttons:")));
             var s = Newtonsoft.Json.JsonConvert.DeserializeObject<PsychopathSnapshot>(
                 File.ReadAllText(Path.Combine(h.Dir, "Saves", "Save1", "Mods", "PSYCHOPATHSaveData", "psychopath_state.json")));
-            Assert.Equal((0, false, -1, ""), (s.KillCount, s.ResetPending, s.WinDay, s.DeadNpcs));
+            Assert.Equal((0, false, -1, "", false), (s.KillCount, s.ResetPending, s.WinDay, s.DeadNpcs, s.ZahirIsYours));
         }
 
         [Fact]

@@ -50,6 +50,17 @@ namespace Tests
             Assert.Contains("QUEST done Mark the body", back);
         }
 
+        // Seed 13: saved during Jennifer Vance's order; Joyce Pike, next in line, is put off the land, so Doris Rowe takes
+        // her place. After a reload the saved order stands again: Joyce Pike follows Jennifer Vance.
+        [Fact]
+        public void ReloadTakesBackTheSavedTargetOrder()
+        {
+            string[] hide = { "goto jennifer_vance", "attack jennifer_vance", "wait 3", "drag jennifer_vance 4.4 134.8", "wait 6", "interact Talk to Zahir", "wait 3" };
+            string run = new HostRun().Run(13, Order(new[] { "save", "place joyce_pike 200 20" }.Concat(hide).Concat(new[] { "reload", "wait 3" }).Concat(hide).ToArray()));
+            Assert.Contains("QUEST entry Kill Doris Rowe", run);
+            Assert.Contains("QUEST entry Kill Joyce Pike", AfterLoad(run));
+        }
+
         // Seed 1: first order Anna Chesterfield, a hide kill; saved before the body is dragged.
         [Fact]
         public void ReloadResumesAnUnfinishedHide()

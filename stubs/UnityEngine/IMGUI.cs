@@ -52,8 +52,23 @@ namespace UnityEngine
         public static Color backgroundColor = Color.white;
         public static Color contentColor = Color.white;
 
+        // Open groups in screen space; what is drawn inside one is placed relative to it and cut to it.
+        private static readonly Stack<Rect> Groups = new Stack<Rect>();
+
+        public static void BeginGroup(Rect position) => Groups.Push(Place(position));
+
+        public static void EndGroup() => Groups.Pop();
+
+        private static Rect Place(Rect r)
+        {
+            if (Groups.Count == 0) return r;
+            Rect g = Groups.Peek();
+            float x = Mathf.Max(g.x + r.xMin, g.xMin), y = Mathf.Max(g.y + r.yMin, g.yMin);
+            return new Rect(x, y, Mathf.Max(0f, Mathf.Min(g.x + r.xMax, g.xMax) - x), Mathf.Max(0f, Mathf.Min(g.y + r.yMax, g.yMax) - y));
+        }
+
         internal static void Record(string kind, Rect r, string text, Color c, Texture tex)
-            => Drawn.Add(new GUIDrawItem { Kind = kind, Rect = r, Text = text, Color = c, Texture = tex?.name });
+            => Drawn.Add(new GUIDrawItem { Kind = kind, Rect = Place(r), Text = text, Color = c, Texture = tex?.name });
 
         private static bool Repaint => Event.current != null && Event.current.type == EventType.Repaint;
 
