@@ -171,7 +171,7 @@ namespace PSYCHOPATH
 
                 // Both delegates are kept in fields so that Remove() can pass the same UnityAction
                 // instance to RemoveListener.
-                _onOpen = new Action(OnOpen);
+                _onOpen = OnOpen;
                 _onOpenUnity = Il2CppDelegate.ToUnityAction(_onOpen);
                 try { io.onInteractStart.AddListener(_onOpenUnity); } catch { }
 
@@ -373,10 +373,10 @@ namespace PSYCHOPATH
         {
             if (_done) return;
             // Only start once the NPC registry is actually populated.
-            var reg0 = Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry;
+            var registry = Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry;
             // A registry with fewer than 10 NPCs is treated as not yet populated, and the timer
             // does not start.
-            if (reg0 == null || reg0.Count < 10) return;
+            if (registry == null || registry.Count < 10) return;
 
             _timer += dt;
             if (_timer < AttemptEvery) return;
@@ -496,8 +496,8 @@ namespace PSYCHOPATH
             try { PsychoState.ZahirIsYours = false; } catch { }
             try { PsychoState.Reset(); } catch { }
             try { MickMessaging.Reset(); } catch { }
-            // Companion is cleared before Autoboom is set, so SandboxMode finds no conflict. If
-            // Autoboom was off, its next pass sees an Autoboom rising edge and runs the resume
+            // Companion is cleared before Quest Kill Mode is set, so SandboxMode finds no conflict. If
+            // Quest Kill Mode was off, its next pass sees a Quest Kill Mode rising edge and runs the resume
             // effects and banner.
             try { ModConfig.SetCompanionMode(false); } catch { }
             // Arm the automatic flow for the fresh attempt.
@@ -543,7 +543,7 @@ namespace PSYCHOPATH
     }
     /// <summary>
     /// Live settings handling: reloads MelonPreferences.cfg when it changes on disk, runs the
-    /// Reopen Bottle toggle, and reconciles the Autoboom and Companion flags.
+    /// Reopen Bottle toggle, and reconciles the Quest Kill Mode and Companion flags.
     /// </summary>
     internal static class SandboxMode
     {
@@ -556,7 +556,7 @@ namespace PSYCHOPATH
         private static bool _cfgStampInit;
 
         /// <summary>
-        /// Clears the Autoboom/Companion edge baseline so the next pass adopts the current flags
+        /// Clears the Quest Kill Mode/Companion edge baseline so the next pass adopts the current flags
         /// instead of inferring a transition from stale values.
         /// </summary>
         public static void Reset()
@@ -611,10 +611,10 @@ namespace PSYCHOPATH
                 }
             }
 
-            // Autoboom and Companion are independent flags; when both end up on, Companion wins
-            // on a Companion rising edge's counterpart and Autoboom wins otherwise, as below.
-            bool q = ModConfig.QuestKillMode;       // the Autoboom flag
-            bool c = ModConfig.CompanionMode;       // the Companion flag
+            // Quest Kill Mode and Companion are independent flags; when both end up on, Companion wins
+            // on a Companion rising edge and Quest Kill Mode wins otherwise, as below.
+            bool questMode = ModConfig.QuestKillMode;       // the Quest Kill Mode flag
+            bool companion = ModConfig.CompanionMode;       // the Companion flag
 
             // First reconcile pass since (re)load: adopt the file as the truth.
             if (!_haveLast)
@@ -622,63 +622,63 @@ namespace PSYCHOPATH
                 // After Reset, the current flags become the baseline and no effects fire on this
                 // pass.
                 _haveLast = true;
-                _lastQuestMode = q;
-                _lastCompanion = c;
+                _lastQuestMode = questMode;
+                _lastCompanion = companion;
             }
             else
             {
-                bool questRising = q && !_lastQuestMode;            // Autoboom flag OFF -> ON
-                bool companionRising = c && !_lastCompanion;        // Companion flag OFF -> ON
+                bool questRising = questMode && !_lastQuestMode;            // Quest Kill Mode flag OFF -> ON
+                bool companionRising = companion && !_lastCompanion;        // Companion flag OFF -> ON
 
-                // Example: Autoboom goes from off to on while Companion is on, so Companion is
-                // cleared. Companion going from off to on while Autoboom is on clears Autoboom
-                // instead. With no edge, Autoboom wins.
-                if (questRising && c)
+                // Example: Quest Kill Mode goes from off to on while Companion is on, so Companion is
+                // cleared. Companion going from off to on while Quest Kill Mode is on clears Quest Kill Mode
+                // instead. With no edge, Quest Kill Mode wins.
+                if (questRising && companion)
                 {
-                    // Autoboom turned on while Companion is on -> Companion is cleared.
+                    // Quest Kill Mode turned on while Companion is on -> Companion is cleared.
                     try { ModConfig.SetCompanionMode(false); } catch { }
-                    c = false;
+                    companion = false;
                 }
-                else if (companionRising && q)
+                else if (companionRising && questMode)
                 {
-                    // Companion turned on while Autoboom is on -> Autoboom is cleared.
+                    // Companion turned on while Quest Kill Mode is on -> Quest Kill Mode is cleared.
                     try { ModConfig.SetQuestKillMode(false); } catch { }
-                    q = false;
+                    questMode = false;
                 }
-                else if (q && c)
+                else if (questMode && companion)
                 {
                     // Both already on with no edge this frame -> Companion is cleared.
                     try { ModConfig.SetCompanionMode(false); } catch { }
-                    c = false;
+                    companion = false;
                 }
 
                 // While Zahir is yours and both flags are off, Companion is switched back on.
-                if (PsychoState.ZahirIsYours && !q && !c)
+                if (PsychoState.ZahirIsYours && !questMode && !companion)
                 {
                     // This comes after the conflict rules, so when Zahir is yours Companion comes
                     // back whenever both end up off.
                     try { ModConfig.SetCompanionMode(true); } catch { }
-                    c = true;
+                    companion = true;
                 }
 
-                // Only a change in Autoboom counts. A change to Companion alone fires no effects
+                // Only a change in Quest Kill Mode counts. A change to Companion alone fires no effects
                 // or banner.
-                bool modeChanged = q != _lastQuestMode;
-                _lastQuestMode = q;
-                _lastCompanion = c;
+                bool modeChanged = questMode != _lastQuestMode;
+                _lastQuestMode = questMode;
+                _lastCompanion = companion;
                 if (!modeChanged) return;
-                // Effects fire on actual Autoboom transitions only.
-                if (q)
+                // Effects fire on actual Quest Kill Mode transitions only.
+                if (questMode)
                 {
-                    // Autoboom turned ON -> the contract resumes.
+                    // Quest Kill Mode turned ON -> the contract resumes.
                     try { KillQuestManager.OnQuestKillModeChanged(true); } catch { }
                     try { NotifyHelper.Banner("The contract resumes. Zahir expects his kills.", 6f); } catch { }
                 }
                 else
                 {
-                    // Autoboom turned OFF -> the contract rests.
+                    // Quest Kill Mode turned OFF -> the contract rests.
                     try { KillQuestManager.OnQuestKillModeChanged(false); } catch { }
-                    try { NotifyHelper.Banner(c ? "The contract rests. Zahir walks beside you." : "The contract rests. Zahir fades into the dark.", 6f); } catch { }
+                    try { NotifyHelper.Banner(companion ? "The contract rests. Zahir walks beside you." : "The contract rests. Zahir fades into the dark.", 6f); } catch { }
                 }
             }
         }
@@ -778,13 +778,13 @@ namespace PSYCHOPATH
             catch { return; }
             if (reg == null) return;
 
-            int rc = reg.Count;
+            int count = reg.Count;
             // Squared distances are compared. A MaxBodyDist of 60 gives 3600.
             float maxDist2 = MaxBodyDist * MaxBodyDist;
 
             // Poll every registered NPC; dead, undisposed contract bodies near the player are
             // examined for witnesses.
-            for (int i = 0; i < rc; i++)
+            for (int i = 0; i < count; i++)
             {
                 Il2CppScheduleOne.NPCs.NPC body;
                 try { body = reg[i]; } catch { continue; }
@@ -796,31 +796,31 @@ namespace PSYCHOPATH
                 if (!dead) continue;
                 // Already disposed of by the body-drag flow.
                 if (BodyDragManager.IsDisposed(body)) continue;
-                int bidPre;
-                try { bidPre = body.GetInstanceID(); } catch { continue; }
+                int bodyId;
+                try { bodyId = body.GetInstanceID(); } catch { continue; }
                 // Only bodies passed to RegisterContractBody are ever checked. Other dead NPCs are
                 // ignored.
-                if (!_contractBodies.Contains(bidPre)) continue;
+                if (!_contractBodies.Contains(bodyId)) continue;
                 UnityEngine.Vector3 bp = BodyPos(body);
                 // Cheap early-out before the witness sweep.
                 if ((bp - playerPos).sqrMagnitude > maxDist2) continue;
 
                 // Each body scans the whole registry again, so the cost per sweep is roughly NPC
                 // count squared.
-                ProcessBody(reg, rc, body, bp);
+                ProcessBody(reg, count, body, bp);
             }
         }
 
         private static void ProcessBody(Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.NPCs.NPC> reg, int count,
             Il2CppScheduleOne.NPCs.NPC body, UnityEngine.Vector3 bodyPos)
         {
-            int bid;
-            try { bid = body.GetInstanceID(); } catch { return; }
+            int bodyId;
+            try { bodyId = body.GetInstanceID(); } catch { return; }
 
             float witnessRange2 = WitnessRange * WitnessRange;
 
             // Circle check is evaluated lazily, once per body.
-            System.Nullable<bool> circled = null;
+            bool? circled = null;
             bool hasWitness = false;
             Il2CppScheduleOne.NPCs.NPC witness = null;
 
@@ -862,12 +862,12 @@ namespace PSYCHOPATH
                 // raising the wanted level.
                 if (circled.Value)
                 {
-                    int wid;
-                    try { wid = other.GetInstanceID(); } catch { continue; }
+                    int witnessId;
+                    try { witnessId = other.GetInstanceID(); } catch { continue; }
                     // The body id fills the high 32 bits and the witness id the low 32; the uint
                     // cast stops a negative witness id from sign-extending over the body half.
                     // Example: body 5, witness 7 gives 0x0000000500000007.
-                    long key = ((long)bid << 32) ^ (uint)wid;
+                    long key = ((long)bodyId << 32) ^ (uint)witnessId;
                     // Each witness flees from a given body only once. The keys are cleared only in
                     // Reset.
                     if (_scared.Add(key)) FearControl.MakeFlee(other, bodyPos);
@@ -887,9 +887,9 @@ namespace PSYCHOPATH
             try { WantedControl.RaiseWanted(); } catch { }
             try { NotifyHelper.Banner("A witness saw the body — the police are investigating.", 5f); } catch { }
             try { ZahirVoice.Say("rejecting my offer", 1f); } catch { }
-            string originStr = "?";
-            try { originStr = witness != null ? witness.FullName : "?"; } catch { }
-            PPLog.Debug("Uncircled body discovered by witness '" + originStr + "' -> investigation.");
+            string witnessName = "?";
+            try { witnessName = witness != null ? witness.FullName : "?"; } catch { }
+            PPLog.Debug("Uncircled body discovered by witness '" + witnessName + "' -> investigation.");
         }
 
         /// <summary>
