@@ -111,7 +111,7 @@ namespace PSYCHOPATH
                     NavMeshHit hit;
                     // The ~0 mask accepts every navmesh area. If no point lies within 8 m, the raw
                     // coordinates are used.
-                    if (NavMesh.SamplePosition(PawnShopFront, out hit, 8f, ~0)) landing = hit.position;
+                    if (NavMesh.SamplePosition(PawnShopFront, out hit, 8f, NavMesh.AllAreas)) landing = hit.position;
                 }
                 catch { }
                 // Position only -- yaw/look direction deliberately untouched

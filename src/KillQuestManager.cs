@@ -282,9 +282,9 @@ namespace PSYCHOPATH
                         try
                         {
                             NavMeshHit hit;
-                            // Sampling within 6 m on all areas (mask -1) decides whether the
+                            // Sampling within 6 m on all areas (NavMesh.AllAreas) decides whether the
                             // player can path to the target.
-                            onNavMesh = NavMesh.SamplePosition(targetPos, out hit, 6f, -1);
+                            onNavMesh = NavMesh.SamplePosition(targetPos, out hit, 6f, NavMesh.AllAreas);
                         }
                         catch { }
                     }
@@ -575,7 +575,7 @@ namespace PSYCHOPATH
                     return false;
                 }
                 NavMeshHit hit;
-                return NavMesh.SamplePosition(pos, out hit, 6f, -1);
+                return NavMesh.SamplePosition(pos, out hit, 6f, NavMesh.AllAreas);
             }
             catch
             {
@@ -657,7 +657,7 @@ namespace PSYCHOPATH
                     return false;
                 }
                 NavMeshHit hit;
-                return NavMesh.SamplePosition(pos, out hit, 6f, -1);
+                return NavMesh.SamplePosition(pos, out hit, 6f, NavMesh.AllAreas);
             }
             catch
             {

@@ -79,7 +79,7 @@ namespace PSYCHOPATH
             // While the Hell NO window is open, the timers freeze too, and the intro is never
             // retried.
             if (_winOfferActive) return;                 // keep Hell NO button alive
-            if ((int)PsychoState.Phase >= 3) return;
+            if (PsychoState.Phase >= PsychoPhase.ContractAccepted) return;
             if (_introArmedThisSession) return;          // latch — only once per session
             _worldTimer += dt;
             _timer += dt;
@@ -95,7 +95,7 @@ namespace PSYCHOPATH
                 PsychoState.MickIntroSent = true;
                 _introArmedThisSession = true;
                 // Only moves the phase up from below 1, never back from a later phase.
-                if ((int)PsychoState.Phase < 1)
+                if (PsychoState.Phase < PsychoPhase.BottleOffered)
                     PsychoState.Phase = PsychoPhase.BottleOffered;
                 PPLog.Debug("Bottle intro armed — SMS + 'Pick up the bottle' button ready on Mick's thread.");
             }
@@ -487,7 +487,7 @@ namespace PSYCHOPATH
                 // the intro text in history and no chosen bottle still waiting to be opened.
                 bool wantWinOffer = _winOfferActive;
                 bool wantBottle   = !_winOfferActive &&
-                                    (int)PsychoState.Phase < 3 &&
+                                    PsychoState.Phase < PsychoPhase.ContractAccepted &&
                                     hasIntro && !IntroBottle.Active;
 
                 if (wantWinOffer)

@@ -209,7 +209,7 @@ namespace PSYCHOPATH
 
                 // 2) Zahir is active when the quest is flowing, or in companion mode.
                 bool shouldShow = ModConfig.QuestKillMode
-                                  && (int)PsychoState.Phase >= 3
+                                  && PsychoState.Phase >= PsychoPhase.ContractAccepted
                                   && !PsychoState.ResetPending;
                 bool active = shouldShow || CompanionActive;
                 if (active)

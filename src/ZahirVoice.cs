@@ -147,9 +147,8 @@ namespace PSYCHOPATH
             try
             {
                 if (string.IsNullOrEmpty(name)) return;
-                // Phase is compared as an int. Below 3, only companion mode lets Zahir make a
-                // sound.
-                if ((int)PsychoState.Phase < 3 && !ZahirNPC.CompanionActive) return;
+                // Before ContractAccepted, only companion mode lets Zahir make a sound.
+                if (PsychoState.Phase < PsychoPhase.ContractAccepted && !ZahirNPC.CompanionActive) return;
                 // One-shots still go through the mode policy and the Partial throttle, but are
                 // never marked as played.
                 if (!AllowedNow(name)) return;
@@ -168,7 +167,7 @@ namespace PSYCHOPATH
             try
             {
                 if (string.IsNullOrEmpty(name)) return;
-                if ((int)PsychoState.Phase < 3 && !ZahirNPC.CompanionActive) return; // Zahir silent before the genie arrives
+                if (PsychoState.Phase < PsychoPhase.ContractAccepted && !ZahirNPC.CompanionActive) return; // Zahir silent before the genie arrives
                 // This is needed even though AllowedNow exists, because outside Partial AllowedNow
                 // returns true for repeats.
                 if (IsPlayOnce(name) && PsychoState.HasPlayed(name)) return; // already spoken this run
