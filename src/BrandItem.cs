@@ -60,17 +60,17 @@ internal static class BrandItem
 
             Il2CppScheduleOne.ItemFramework.ItemDefinition src = null;
             try { src = Registry.GetItem(CloneSource); } catch { }
-            var cs = src != null
+            var storable = src != null
                 ? src.TryCast<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>()
                 : null;
-            if (cs == null)
+            if (storable == null)
             {
                 PPLog.Warn("BrandItem: clone source '" + CloneSource + "' not found.");
                 return;
             }
 
             // Edits below apply to the copy, leaving the source definition unchanged.
-            var def = Object.Instantiate(cs);
+            var def = Object.Instantiate(storable);
             // The clone is kept across scene loads and asset unloading, since it lives outside any
             // scene.
             Object.DontDestroyOnLoad(def);
@@ -81,8 +81,8 @@ internal static class BrandItem
             try { def.Description = "A cursed mark. Press it onto the one Zahir named — and curse them."; } catch { }
 
             // Zero every economic / UI footprint we can
-            try { ((ItemDefinition)def).CustomItemUI = null; } catch { }
-            try { ((ItemDefinition)def).Equippable = null; } catch { }
+            try { def.CustomItemUI = null; } catch { }
+            try { def.Equippable = null; } catch { }
             try { def.BasePurchasePrice = 0f; def.ResellMultiplier = 0f; } catch { }
 
             try

@@ -139,8 +139,8 @@ namespace PSYCHOPATH
                 // Returning false means the icon is not built yet, so the caller polls again next
                 // frame. Any exception also returns false.
                 if (iconRt == null) return false;
-                var icons = iconRt.GetComponent<Image>();
-                if (icons != null) icons.sprite = icon;
+                var image = iconRt.GetComponent<Image>();
+                if (image != null) image.sprite = icon;
                 // includeInactive is true, so hidden child images get the sprite too. The list
                 // also contains the root Image when it has one.
                 var children = iconRt.GetComponentsInChildren<Image>(true);
@@ -199,7 +199,7 @@ namespace PSYCHOPATH
         {
             try
             {
-                var t = ((object)entry).GetType();
+                var t = entry.GetType();
                 // The named field is tried first. If it is missing or null, the first non-null
                 // instance field whose declared type is exactly the inner QuestEntry is used.
                 var known = t.GetField("S1QuestEntry", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);

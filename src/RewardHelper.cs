@@ -261,10 +261,10 @@ namespace PSYCHOPATH
                 bool fits = false;
                 // The fit check comes first, so a full drop falls back to cash and the bar isn't
                 // lost.
-                try { fits = ((StorageEntity)ws).CanItemFit(inst, 1); } catch { fits = false; }
+                try { fits = ws.CanItemFit(inst, 1); } catch { fits = false; }
                 if(!fits) { PPLog.Warn("Pawn-shop dead drop is full -> cash fallback."); return false; }
 
-                try { ((StorageEntity)ws).InsertItem(inst, true); }
+                try { ws.InsertItem(inst, true); }
                 catch(System.Exception ex) { PPLog.Warn("InsertItem: " + ex.Message); return false; }
 
                 string name = "the dead drop by the pawn shop";
@@ -392,7 +392,7 @@ namespace PSYCHOPATH
                 if(cd == null) return;
                 // The enum is compared by numeric value, so a level already at or above
                 // Investigating is left as it is.
-                if((int)cd.CurrentPursuitLevel < (int)PlayerCrimeData.EPursuitLevel.Investigating)
+                if(cd.CurrentPursuitLevel < PlayerCrimeData.EPursuitLevel.Investigating)
                     cd.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.Investigating);
                 // The last known position is recorded whether or not the level changed.
                 try { cd.RecordLastKnownPosition(true); } catch { }

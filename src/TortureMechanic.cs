@@ -189,7 +189,7 @@ namespace PSYCHOPATH
             {
                 // Only the server starts the minigame, and a second trigger while it runs is
                 // ignored.
-                if (!(PsychoAuthority.IsServer && !_miniActive) || _victim == null) return;
+                if (!PsychoAuthority.IsServer || _miniActive || _victim == null) return;
                 if (!BrandItem.HasBrand()) { NotifyHelper.Banner("You need Zahir's Curse to curse them.", 3f); return; }
                 FreezeVictim(_victim);
                 _miniActive = true; _miniMarker = 0f; _miniDir = 1; _miniMult = 1f; _miniHits = 0; _miniTime = MiniTimeLimit;
@@ -326,7 +326,7 @@ namespace PSYCHOPATH
         {
             try { _freezePos = npc.transform.position; } catch { }
             _frozen = true;
-            try { NPCMovement m = npc.Movement; if (m != null) { m.MoveSpeedMultiplier = 0f; m.MoveSpeedMultiplier = 0f; m.PauseMovement(); } } catch { }
+            try { NPCMovement m = npc.Movement; if (m != null) { m.MoveSpeedMultiplier = 0f; m.PauseMovement(); } } catch { }
             try { if (npc.Behaviour != null) npc.Behaviour.enabled = false; } catch { }
             try { NPCScheduleManager sched = npc.gameObject.GetComponentInChildren<NPCScheduleManager>(true); if (sched != null) { sched.DisableSchedule(); sched.enabled = false; } } catch { }
             Pacify(npc);
@@ -408,7 +408,7 @@ namespace PSYCHOPATH
         private static void ReleaseForDeath(NPC npc)
         {
             _frozen = false;
-            try { NPCMovement m = npc.Movement; if (m != null) { m.ResumeMovement(); m.MoveSpeedMultiplier = 1f; m.MoveSpeedMultiplier = 1f; } } catch { }
+            try { NPCMovement m = npc.Movement; if (m != null) { m.ResumeMovement(); m.MoveSpeedMultiplier = 1f; } } catch { }
             try { if (npc.Behaviour != null) npc.Behaviour.enabled = true; } catch { }
             // Unlike ReleaseVictim, the schedule is left disabled for the dying victim.
             try { var r = npc.Responses as NPCResponses_Civilian; if (r != null) { r.OverrideThreatResponses = false; r.npc.NPCData.Behaviour.CanCallPolice = true; } } catch { }
@@ -437,7 +437,7 @@ namespace PSYCHOPATH
         private static void ReleaseVictim(NPC npc)
         {
             _frozen = false;
-            try { NPCMovement m = npc.Movement; if (m != null) { m.ResumeMovement(); m.MoveSpeedMultiplier = 1f; m.MoveSpeedMultiplier = 1f; } } catch { }
+            try { NPCMovement m = npc.Movement; if (m != null) { m.ResumeMovement(); m.MoveSpeedMultiplier = 1f; } } catch { }
             try { if (npc.Behaviour != null) npc.Behaviour.enabled = true; } catch { }
             try { NPCScheduleManager sched = npc.gameObject.GetComponentInChildren<NPCScheduleManager>(true); if (sched != null) { sched.enabled = true; sched.EnableSchedule(); } } catch { }
             try { var r = npc.Responses as NPCResponses_Civilian; if (r != null) { r.OverrideThreatResponses = false; r.npc.NPCData.Behaviour.CanCallPolice = true; } } catch { }

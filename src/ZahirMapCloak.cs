@@ -183,7 +183,7 @@ namespace PSYCHOPATH
                 var b = CloakedBody;
                 if(b == null) return;
                 // includeInactive: an inactive poi must not survive either
-                var pois = ((Component)b).gameObject.GetComponentsInChildren<NPCPoI>(true);
+                var pois = b.gameObject.GetComponentsInChildren<NPCPoI>(true);
                 // Stripped once: no per-tick GetComponentsInChildren.
                 _poisStripped = true;
                 // The flag is set before this check, so even a null result counts as stripped.
@@ -224,12 +224,12 @@ namespace PSYCHOPATH
             _lastPoiChildCount = count;
 
             // marker names are "<gameObject name>" or end in "_<gameObject name>"
-            string ownId = null;
-            try { ownId = ((Component)b).gameObject.name; } catch { }
-            if(string.IsNullOrEmpty(ownId)) return;
+            string ownName = null;
+            try { ownName = b.gameObject.name; } catch { }
+            if(string.IsNullOrEmpty(ownName)) return;
             // For a gameObject named "Body", "Body" and "poi_Body" are removed, while "Body_arrow"
             // and "poiBody" are kept.
-            string splitPrefix = "_" + ownId;
+            string ownSuffix = "_" + ownName;
 
             // read from the end
             for(int i = count - 1; i >= 0; i--)
@@ -244,9 +244,9 @@ namespace PSYCHOPATH
                 if(string.IsNullOrEmpty(name)) continue;
                 // Exact name or "_<name>" suffix only: markers with other ids
                 // (such as our own direction marker) are kept.
-                if(!string.Equals(name, ownId, StringComparison.Ordinal)
-                   && !name.EndsWith(splitPrefix, StringComparison.Ordinal)) continue;
-                try { UnityEngine.Object.Destroy(((Component)child).gameObject); }
+                if(!string.Equals(name, ownName, StringComparison.Ordinal)
+                   && !name.EndsWith(ownSuffix, StringComparison.Ordinal)) continue;
+                try { UnityEngine.Object.Destroy(child.gameObject); }
                 catch { }
                 // Forcing a rescan next tick confirms the deferred destroys and catches any marker
                 // re-added meanwhile.
