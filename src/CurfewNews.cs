@@ -4,7 +4,7 @@ using MelonLoader;
 
 namespace PSYCHOPATH
 {
-    // Stage 4 "news flash" -- all in one place so it's easy to disable.
+    // The "news flash" -- all in one place so it's easy to disable.
     //
     // FOUND DEAD : the in-map curfew boards switch from the curfew text to
     //      "NEWS FLASH <PLAYER> FOUND DEAD" in yellow (crows-sound-effect).
@@ -199,12 +199,12 @@ namespace PSYCHOPATH
         private static void Announce(bool playSfx)
         {
             if (!_hasNotice) return;
-            string sfx = !playSfx ? null : (_noticeFoundDead ? "crows-sound-effect" : "murder warning");
+            string sfx = playSfx ? (_noticeFoundDead ? "crows-sound-effect" : "murder warning") : null;
             TriggerNews(NoticeText(), sfx, _noticeFoundDead ? NewsYellow : NewsRed);
         }
 
         // Every flash colours the boards (re-asserted every frame -- see ReassertBoards) and
-        // also panics NPCs (see PanicNearSigns). The board colours are captured FIRST so they
+        // also panics NPCs (see PanicNpcs). The board colours are captured FIRST so they
         // can be restored later.
         private static void TriggerNews(string text, string sfx, Color color)
         {
@@ -223,7 +223,7 @@ namespace PSYCHOPATH
             try { ZahirVoice.PlaySfx(sfx, 1f); } catch { }
             // This also runs for the silent re-announce in Tick, so a notice restored from a save
             // panics NPCs as well.
-            PanicNearSigns();
+            PanicNpcs();
             PPLog.Debug("Curfew news: " + text.Replace("\n", " ") + (_contested ? " [contested]" : ""));
         }
 
@@ -426,7 +426,7 @@ namespace PSYCHOPATH
         private static string _scaredEmotion;
         private static float _emoteReassert;
 
-        private static void PanicNearSigns()
+        private static void PanicNpcs()
         {
             try
             {
@@ -471,7 +471,7 @@ namespace PSYCHOPATH
                     Panic(np, id, until);
                 }
             }
-            catch (Exception e) { PPLog.Debug("CurfewNews.PanicNearSigns: " + e.Message); }
+            catch (Exception e) { PPLog.Debug("CurfewNews.PanicNpcs: " + e.Message); }
         }
 
         private static void Panic(Il2CppScheduleOne.NPCs.NPC npc, int id, float expiry)
