@@ -405,9 +405,9 @@ internal static class BodyDragManager
         if (bestScore > 0f) return best;
 
         // Last resort: straight-away spot by distance.
-        Vector3 fb = deathPos + away * 6f;
-        if (GroundSnap(fb, out Vector3 fhit) && Reachable(fhit, out Vector3 fok))
-            return fok;
+        Vector3 fallback = deathPos + away * 6f;
+        if (GroundSnap(fallback, out Vector3 fallbackSample) && Reachable(fallbackSample, out Vector3 fallbackHit))
+            return fallbackHit;
         // Returning deathPos places the zone on the body itself.
         return deathPos;
     }
@@ -482,15 +482,15 @@ internal static class BodyDragManager
                     ~0, QueryTriggerInteraction.Ignore))
                 return true;
 
-            Vector3 v = point + up * 0.6f;
-            bool w = false;
+            Vector3 chest = point + up * 0.6f;
+            bool walled = false;
             // One hit in any axis direction marks the spot enclosed, so a spot beside a single
             // wall is rejected. Diagonals are not tested.
-            if (Physics.Raycast(v, Vector3.forward, 1.6f, ~0, QueryTriggerInteraction.Ignore)) w = true;
-            if (Physics.Raycast(v, Vector3.back, 1.6f, ~0, QueryTriggerInteraction.Ignore)) w = true;
-            if (Physics.Raycast(v, Vector3.right, 1.6f, ~0, QueryTriggerInteraction.Ignore)) w = true;
-            if (Physics.Raycast(v, Vector3.left, 1.6f, ~0, QueryTriggerInteraction.Ignore)) w = true;
-            return w;
+            if (Physics.Raycast(chest, Vector3.forward, 1.6f, ~0, QueryTriggerInteraction.Ignore)) walled = true;
+            if (Physics.Raycast(chest, Vector3.back, 1.6f, ~0, QueryTriggerInteraction.Ignore)) walled = true;
+            if (Physics.Raycast(chest, Vector3.right, 1.6f, ~0, QueryTriggerInteraction.Ignore)) walled = true;
+            if (Physics.Raycast(chest, Vector3.left, 1.6f, ~0, QueryTriggerInteraction.Ignore)) walled = true;
+            return walled;
         }
         catch { }
         return false;

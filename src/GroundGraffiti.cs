@@ -631,8 +631,8 @@ namespace PSYCHOPATH
 
         private static List<RestoreEntry> ParsePacked(string packed)
         {
-            var out_ = new List<RestoreEntry>();
-            if (string.IsNullOrEmpty(packed)) return out_;
+            var result = new List<RestoreEntry>();
+            if (string.IsNullOrEmpty(packed)) return result;
             try
             {
                 // '|' separates entries (NOT ','): positions contain ',', stroke lists are ';'-separated.
@@ -677,7 +677,7 @@ namespace PSYCHOPATH
                             if (ok) re.Strokes.Add(row);
                         }
                     }
-                    out_.Add(re);
+                    result.Add(re);
                 }
             }
             catch (Exception ex)
@@ -685,7 +685,7 @@ namespace PSYCHOPATH
                 // An exception returns the entries parsed so far.
                 PPLog.Error("ParsePacked: " + ex.Message);
             }
-            return out_;
+            return result;
         }
     }
 }

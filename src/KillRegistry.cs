@@ -168,12 +168,12 @@ namespace PSYCHOPATH
             Restoring = true;
             try
             {
-                // c and f count NPCs that could be resolved. An NPC that was already dead still
-                // counts.
-                int c = 0, f = 0;
-                for (int i = 0; i < _dead.Count; i++) if (ReKill(_dead[i], false)) c++;
-                for (int i = 0; i < _missing.Count; i++) if (ReKill(_missing[i], true)) f++;
-                PPLog.Debug("KillRegistry restored: " + c + " corpse(s), " + f + " missing.");
+                // corpseCount and missingCount count NPCs that could be resolved. An NPC that was
+                // already dead still counts.
+                int corpseCount = 0, missingCount = 0;
+                for (int i = 0; i < _dead.Count; i++) if (ReKill(_dead[i], false)) corpseCount++;
+                for (int i = 0; i < _missing.Count; i++) if (ReKill(_missing[i], true)) missingCount++;
+                PPLog.Debug("KillRegistry restored: " + corpseCount + " corpse(s), " + missingCount + " missing.");
             }
             catch (Exception ex) { PPLog.Error("RestoreOnLoad: " + ex.Message); }
             finally { Restoring = false; }

@@ -193,7 +193,7 @@ namespace PSYCHOPATH
                 // matches on it too.
                 if (ConversationContains(conv, "faded Egyptian markings")) return RegisterAcceptButton(conv);   // already sent (loaded save)
 
-                bool connected = !IsPhoneOpen();
+                bool notify = !IsPhoneOpen();
 
                 // The server sends over the network; if that fails it falls back to the local path.
                 bool wasServer = PsychoAuthority.IsServer;
@@ -202,13 +202,13 @@ namespace PSYCHOPATH
                 try
                 {
                     conv.SendMessage(new Message(BottleText,
-                        Message.ESenderType.Other, false, -1), connected, wasServer);
+                        Message.ESenderType.Other, false, -1), notify, wasServer);
                 }
                 catch (System.Exception ex) when (wasServer)
                 {
                     PPLog.Debug("Mick send network path failed, local fallback: " + ex.Message);
                     conv.SendMessage(new Message(BottleText,
-                        Message.ESenderType.Other, false, -1), connected, false);
+                        Message.ESenderType.Other, false, -1), notify, false);
                 }
 
                 // Success depends on the wine button alone. A missing whiskey button does not
@@ -327,18 +327,18 @@ namespace PSYCHOPATH
                 _winOfferActive = true;
                 MSGConversation conv = ResolveConversation();
                 if (conv == null) return;
-                bool connected = !IsPhoneOpen();
+                bool notify = !IsPhoneOpen();
                 bool wasServer = PsychoAuthority.IsServer;
                 try
                 {
                     conv.SendMessage(new Message(WinOfferText,
-                        Message.ESenderType.Other, false, -1), connected, wasServer);
+                        Message.ESenderType.Other, false, -1), notify, wasServer);
                 }
                 catch (System.Exception ex) when (wasServer)
                 {
                     PPLog.Debug("Mick win offer network path failed, local fallback: " + ex.Message);
                     conv.SendMessage(new Message(WinOfferText,
-                        Message.ESenderType.Other, false, -1), connected, false);
+                        Message.ESenderType.Other, false, -1), notify, false);
                 }
                 RegisterHellNoButton(conv);
                 try { conv.senderInterface?.UpdateSendables(); } catch { }

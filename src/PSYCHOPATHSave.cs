@@ -92,26 +92,26 @@ namespace PSYCHOPATH
                 // Payloads with the HasModeToggles marker restore exactly what
                 // the player had set. Markerless payloads are pre-persistence
                 // saves: derive the toggles from ZahirIsYours.
-                bool mQuest, mComp;
+                bool questKillMode, companionMode;
                 // Precedence is: a saved marker, then ZahirIsYours, then QuestKillMode on and
                 // CompanionMode off. Only captures made by this class set the marker.
                 if (d.HasModeToggles)
                 {
-                    mQuest = d.QuestKillModeCfg;
-                    mComp = d.CompanionModeCfg;
+                    questKillMode = d.QuestKillModeCfg;
+                    companionMode = d.CompanionModeCfg;
                 }
                 else if (d.ZahirIsYours)
                 {
-                    mQuest = false; mComp = true;
+                    questKillMode = false; companionMode = true;
                 }
                 else
                 {
-                    mQuest = true; mComp = false;
+                    questKillMode = true; companionMode = false;
                 }
-                try { ModConfig.SetQuestKillMode(mQuest); } catch { }
-                try { ModConfig.SetCompanionMode(mComp); } catch { }
+                try { ModConfig.SetQuestKillMode(questKillMode); } catch { }
+                try { ModConfig.SetCompanionMode(companionMode); } catch { }
                 try { ModConfig.SetReopenBottle(false); } catch { }   // not persisted; default off on every load
-                PPLog.Debug($"OnLoaded: mode toggles restored -> QuestKillMode={mQuest} CompanionMode={mComp}"
+                PPLog.Debug($"OnLoaded: mode toggles restored -> QuestKillMode={questKillMode} CompanionMode={companionMode}"
                           + (d.HasModeToggles ? "" : " (derived; pre-persistence save)"));
                 // Circles are queued on every load, including the revive and reset paths below.
                 try { GroundGraffiti.QueueRestore(d.Circles); } catch { }

@@ -330,12 +330,12 @@ namespace PSYCHOPATH
                 Vector3 npos = npc.transform.position;
                 // Vector from player to NPC, flattened so height differences never count toward
                 // the follow distance.
-                Vector3 toPlayer = npos - ppos; toPlayer.y = 0f;
-                float dist = toPlayer.magnitude;
+                Vector3 fromPlayer = npos - ppos; fromPlayer.y = 0f;
+                float dist = fromPlayer.magnitude;
                 // Picks the point on a 3.5 m ring around the player that lies on the line toward
                 // Zahir. If he is already inside the ring he keeps his own x/z. Example: NPC 10 m
                 // east of the player gives a target 3.5 m east of the player.
-                Vector3 target = dist > FollowOffset ? ppos + toPlayer.normalized * FollowOffset : npos;
+                Vector3 target = dist > FollowOffset ? ppos + fromPlayer.normalized * FollowOffset : npos;
                 target.y = GroundY(target) + FloatHeight;
 
                 // Too far: snap next to the player and blast smoke to mask the pop-in
@@ -743,7 +743,7 @@ namespace PSYCHOPATH
             try
             {
                 InteractableObject best = null;
-                try { var nif = npc.Inventory; if (nif != null) best = nif._interactable; } catch { }
+                try { var inventory = npc.Inventory; if (inventory != null) best = inventory._interactable; } catch { }
 
                 // First child InteractableObject that isn't the inventory's one.
                 var all = npc.gameObject.GetComponentsInChildren<InteractableObject>(true);
@@ -1086,7 +1086,7 @@ namespace PSYCHOPATH
                 _mugshotReqTime = Time.time;
                 _mugshotAttempts++;
 
-                _mugshotCb = (Action<Texture2D>)((Texture2D tex) =>
+                _mugshotCb = (Texture2D tex) =>
                 {
                     try
                     {
@@ -1110,7 +1110,7 @@ namespace PSYCHOPATH
                         PPLog.Debug("Zahir mugshot generated from avatar.");
                     }
                     catch (Exception ee) { PPLog.Debug("mugshot cb: " + ee.Message); _mugshotRequested = false; }
-                });
+                };
 
                 // Build once into a field so the wrapper isn't collected while the request is pending.
                 _mugshotCbIl2cpp = _mugshotCb; // Action<Texture2D> → Il2CppSystem.Action<Texture2D>
@@ -1607,14 +1607,14 @@ namespace PSYCHOPATH
                 if (fx == null) return;
                 try { fx.SetStinkParticlesActive(false, true); } catch { }
 
-                var go = fx.FoggyEffects;
-                if (go == null) return;
-                try { if (!go.gameObject.activeSelf) go.gameObject.SetActive(true); } catch { }
+                var fog = fx.FoggyEffects;
+                if (fog == null) return;
+                try { if (!fog.gameObject.activeSelf) fog.gameObject.SetActive(true); } catch { }
                 try { fx.SetFoggy(true, true); } catch { }
 
                 // Tint and play every particle system of the foggy effect, and remember them
                 // for the extra emission in EmitExtraSmoke.
-                var all = go.GetComponentsInChildren<ParticleSystem>(true);
+                var all = fog.GetComponentsInChildren<ParticleSystem>(true);
                 if (all != null && all.Length > 0)
                 {
                     _smokeSystems = all;
@@ -1624,8 +1624,8 @@ namespace PSYCHOPATH
                 {
                     // When the effect has no child systems, the effect's own particle system is
                     // the only one used.
-                    _smokeSystems = new[] { go };
-                    TintAndPlay(go);
+                    _smokeSystems = new[] { fog };
+                    TintAndPlay(fog);
                 }
             }
             catch { }
@@ -1645,12 +1645,12 @@ namespace PSYCHOPATH
                 if (av == null) return null;
                 var fx = av.Effects;
                 if (fx == null) return null;
-                var go = fx.FoggyEffects;
-                if (go == null) return null;
+                var fog = fx.FoggyEffects;
+                if (fog == null) return null;
                 ParticleSystem src = null;
                 try
                 {
-                    var all = go.GetComponentsInChildren<ParticleSystem>(true);
+                    var all = fog.GetComponentsInChildren<ParticleSystem>(true);
                     if (all != null && all.Length > 0) src = all[0];
                 }
                 catch { }
