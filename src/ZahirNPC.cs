@@ -726,7 +726,7 @@ namespace PSYCHOPATH
 
                 // Both the managed delegate and its converted UnityAction are kept in static
                 // fields so they stay referenced while registered.
-                _onTalkAction = new Action(OnTalk);
+                _onTalkAction = OnTalk;
                 _onTalkUnity = Il2CppDelegate.ToUnityAction(_onTalkAction);
                 try { io.onInteractStart.AddListener(_onTalkUnity); }
                 catch (Exception ae) { PPLog.Warn("Zahir talk AddListener: " + ae.Message); }
